@@ -1,0 +1,25 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using System.Text.Json;
+using Windows.System;
+using WinRT.Interop;
+
+using OpenMap = System.Action<SpaceMap.Pages.MoverItem>;
+
+namespace SpaceMap.Pages;
+
+public sealed class MoverItem
+{
+    public string Name { get; init; } = "";
+    public string Where { get; init; } = "";
+    public string Delta { get; init; } = "";
+    public string Path { get; init; } = "";
+    public Brush? DeltaBrush { get; init; }
+    public Brush? BarBrush { get; init; }
+    /// <summary>
+    /// Screen readers announce this combined text, so it follows any change to Name, Where or
+    /// Delta; empty parts still leave their commas.
+    /// </summary>
+    public string AccessibleName => $"{Name}, {Where}, {Delta}";
+}
