@@ -10,7 +10,7 @@ using SpaceMap.Models;
 /// <summary>Application entry: parses the command line, starts the runtime with its log,
 /// loads settings and saved surveys, reads an optional automation script, and installs
 /// crash handlers that write a minidump next to the log.</summary>
-public partial class App : Application, Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
+public partial class App : Application
 {
     MainWindow? window;
     static bool shutDown;

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text;
 using SpaceMap.Interop;
+using SpaceMap.Models;
 
 namespace SpaceMap;
 
@@ -20,7 +21,7 @@ internal static class ClearingRun
     /// Trashes or permanently deletes every path, in argument order. The
     /// returned array says what happened to each, positionally; a refusal
     /// of the whole call comes back as
-    /// <see cref="ClearStatus.Errored"/> on every row with the engine's last error.
+    /// <see cref="Sm.ClearFailed"/> on every row with the engine's last error.
     /// </summary>
     public static unsafe SmClearResult[] Run(string[] paths, bool trash)
     {
@@ -59,7 +60,7 @@ internal static class ClearingRun
                 var why = NativeStrings.LastError();
                 for (var i = 0; i < results.Length; i++)
                 {
-                    results[i].Outcome = ClearStatus.Errored;
+                    results[i].Outcome = Sm.ClearFailed;
                     WriteMessage(ref results[i], why);
                 }
             }

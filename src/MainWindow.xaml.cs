@@ -15,6 +15,9 @@ using Windows.Storage;
 using Windows.System;
 using Windows.UI.ViewManagement;
 using WinRT.Interop;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace SpaceMap;
 
@@ -458,7 +461,7 @@ public sealed partial class MainWindow : Window
     // ----- Live map mid-scan
     // Ask the session for the tree built so far and show it in place. A snapshot
     // that lands after the scan has ended is disposed, not shown.
-    async void ShowMapSoFar()
+    internal async void ShowMapSoFar()
     {
         var s = AppState.Session;
         // Only the first load moves off the start card; later ones keep the user
@@ -593,7 +596,7 @@ public sealed partial class MainWindow : Window
         }
         MapTheme = MapThemes.Pick(requested, HighContrast);
         AppWindow.TitleBar.PreferredTheme = HighContrast
-            ? TitleBarTheme.HighContrast : TitleBarTheme.UseDefaultAppMode;
+            ? TitleBarTheme.Legacy : TitleBarTheme.UseDefaultAppMode;
         StartView.ApplyTheme();
         MainView.ApplyTheme();
         SettingsView.Refresh();

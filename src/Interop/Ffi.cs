@@ -377,3 +377,51 @@ internal struct SmViewTile
 
     public int ParentTile;
 }
+
+/// <summary>
+/// What a view event or a tile points at: the Sm.Target* kind and, for a node, its id.
+/// </summary>
+internal struct SmTarget
+{
+    public int Kind;
+
+    public int Node;
+}
+
+/// <summary>
+/// The diff's headline: what changed since the baseline's date, and the up to
+/// Sm.HeadlineMaxParts folders that carry most of it.
+/// </summary>
+internal struct SmHeadline
+{
+    public long SinceUnixMs;
+
+    public long Total;
+
+    public int Count;
+
+    /// <summary>
+    /// Four inline parts, the native array's layout; C# allows no fixed buffer of structs.
+    /// </summary>
+    public SmDirDelta Part0, Part1, Part2, Part3;
+
+    public readonly SmDirDelta Part(int i) => i switch
+    {
+        0 => Part0,
+        1 => Part1,
+        2 => Part2,
+        _ => Part3,
+    };
+}
+
+/// <summary>
+/// A scan's state as ScanSession.Poll reads it: Sm.ScanRunning (nothing to collect yet),
+/// ScanDone, ScanCancelled, ScanFailed.
+/// </summary>
+internal enum SmScanState
+{
+    Idle = Sm.ScanRunning,
+    Done = Sm.ScanDone,
+    Cancelled = Sm.ScanCancelled,
+    Error = Sm.ScanFailed,
+}

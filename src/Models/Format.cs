@@ -45,11 +45,10 @@ namespace SpaceMap.Models
         /// <summary>The day-and-month part of a date ("14 Aug"), for "since 14 Aug".</summary>
         public static string DayMonth(long unixMs)
         {
-            // The day is taken to end at the first space; a string with no space is returned
-            // whole.
+            // The year is cut at the last space; a string with no space is returned whole.
             string s = ShortDate(unixMs); // "14 Aug 2024"
-            int i = s.IndexOf(' ');
-            return i < 0 ? s : s[(i + 1)..];
+            int i = s.LastIndexOf(' ');
+            return i < 0 ? s : s[..i];
         }
 
         /// <summary>Elapsed seconds as m:ss, the live scan's clock.</summary>

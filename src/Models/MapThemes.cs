@@ -142,6 +142,9 @@ namespace SpaceMap.Models
             return ToColor(delta > 0 ? t.GrewText : ShrankText(t));
         }
 
+        /// <summary>The theme's category colour for a rank, round its six.</summary>
+        public static unsafe uint CategoryOf(SmTheme t, int rank) => t.Category[rank % 6];
+
         public static unsafe string IdOf(SmTheme t)
         {
             return NativeStrings.Fixed(t.Id, 24);

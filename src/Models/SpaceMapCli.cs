@@ -1,7 +1,6 @@
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using SpaceMap.Interop;
-using static SpaceMap.Interop.NativeHelpers;
 
 namespace SpaceMap.Models;
 

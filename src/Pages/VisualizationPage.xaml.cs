@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Shapes;
 using Microsoft.Win32;
 using SpaceMap.Interop;
 using Windows.UI;
-using static SpaceMap.Interop.NativeHelpers;
 
 namespace SpaceMap.Pages;
 
