@@ -95,6 +95,81 @@ internal sealed class ScanSession
 
     public Outcome TakeOutcome() { var o = Outcome; Outcome = null; return o; }
 
+    /// <summary>
+    /// The Start page's list: the core's disks, then the remembered folders, each with its
+    /// history from the store.
+    /// </summary>
+    public unsafe List<VolumeEntry> ListVolumes(AppSettings settings)
+    {
+        var list = new List<VolumeEntry>();
+        var n = Native.VolumeList(null, 0);
+        if (n > 0)
+        {
+            var rows = new SmVolume[n];
+            fixed (SmVolume* p = rows)
+            {
+                // The list is capped at the first count in case a disk arrived in between.
+                n = Math.Min(Native.VolumeList(p, n), n);
+                for (var i = 0; i < n; i++)
+                    list.Add(new VolumeEntry
+                    {
+                        Path = NativeStrings.Fixed(p[i].Path, 1024), Label = NativeStrings.Fixed(p[i].Label, 128),
+                        Kind = p[i].Kind, Capacity = p[i].Capacity, FreeBytes = p[i].Free,
+                    });
+            }
+        }
+        foreach (var f in settings.Folders)
+        {
+            var entry = new VolumeEntry { Path = f, Label = TextRules.BaseName(f), Folder = true };
+            SmDiskSpace space;
+            // Free space is what Finish records too: the space available to the user.
+            if (Native.DiskSpaceOf(f, &space) == 0) { entry.Capacity = space.Total; entry.FreeBytes = space.Available; }
+            list.Add(entry);
+        }
+        var compareWith = AppSettings.CompareWithCode(settings.CompareWith);
+        foreach (var v in list) v.History = HistoryOf(TextRules.NormalizeRoot(v.Path), compareWith, ModeOf(settings));
+        return list;
+    }
+
+    private unsafe VolumeHistory HistoryOf(string rootPath, int compareWith, int mode)
+    {
+        var h = new VolumeHistory();
+        // Held throughout, so Finish's retention cannot drop a file between the list and the load.
+        lock (storeLock)
+        {
+            if (store == 0) return h;
+            var key = NativeStrings.Utf8Z(rootPath);
+            SmSurveyRef[] refs;
+            string newest;
+            fixed (byte* k = key)
+            {
+                var n = Native.StoreList(store, k, null, 0);
+                if (n <= 0) return h;
+                refs = new SmSurveyRef[n];
+                fixed (SmSurveyRef* p = refs) { h.SurveyCount = Math.Min(Native.StoreList(store, k, p, n), n); newest = NativeStrings.Fixed(p->File, 1024); }
+            }
+            if (h.SurveyCount == 0) return h;
+            h.LastAtMs = refs[0].Meta.ScannedAtUnixMs;
+            if (h.SurveyCount < 2) return h;
+
+            // The newest survey plays the current one, and the rest its earlier ones, so the
+            // baseline and the change are the ones the map would show after that scan.
+            var o = new Outcome { Survey = Native.SurveyLoad(newest), Mode = mode };
+            o.Earlier.AddRange(refs[1..h.SurveyCount]);
+            if (o.Survey == 0) Log.Error($"cannot load survey {newest}: {NativeStrings.LastError()}");
+            else if (o.CompareWith(o.PickBaseline(compareWith)).HasValue)
+            {
+                SmHeadline headline;
+                Native.DiffHeadline(o.Diff, &headline);
+                h.Delta = headline.Total;
+                h.DeltaSinceMs = headline.SinceUnixMs;
+                if (headline.Count > 0) { var part = headline.Part(0); h.Mostly = NativeStrings.Fixed(part.Name, 256); }
+            }
+            o.Dispose();
+        }
+        return h;
+    }
+
     public unsafe bool Start(string rootPath, string displayLabel, bool isFolder, AppSettings settings)
     {
         if (Busy) return false;
