@@ -25,7 +25,6 @@ public sealed unsafe partial class MapHost : UserControl
     private const double DoubleClickDips = 4;
 
     private XamlRoot? root;
-    private double scale = 1;
     private long pressedAt;
     private Windows.Foundation.Point pressedWhere;
     private int pressedButton = -1;
@@ -33,7 +32,7 @@ public sealed unsafe partial class MapHost : UserControl
 
     public MapHost()
     {
-        // The transparent content makes the whole control hit-testable; the view draws beneath it.
+        // Transparent, not empty: an empty control lets the pointer through.
         Content = new Grid { Background = new SolidColorBrush(Colors.Transparent) };
         IsTabStop = true;
         Loaded += OnLoaded;
@@ -44,7 +43,6 @@ public sealed unsafe partial class MapHost : UserControl
         PointerReleased += (_, e) => OnPointer(e, Sm.PointerUp);
         PointerExited += (_, e) => OnPointer(e, Sm.PointerLeave);
         PointerCanceled += (_, e) => OnPointer(e, Sm.PointerCancel);
-        PointerCaptureLost += (_, e) => OnPointer(e, Sm.PointerCancel);
         PointerWheelChanged += (_, e) => OnPointer(e, Sm.PointerWheel);
         KeyDown += OnKeyDown;
     }
@@ -84,18 +82,12 @@ public sealed unsafe partial class MapHost : UserControl
     /// <summary>The view's own picture of the map; false, logged, when there is none.</summary>
     internal bool Screenshot(string path)
     {
-        if (View == 0)
+        if (View != 0 && Native.ViewScreenshot(View, path) == Sm.Ok)
         {
-            Log.Warn("map screenshot: there is no map view");
-            return false;
+            return true;
         }
-        if (Native.ViewScreenshot(View, path) != Sm.Ok)
-        {
-            Log.Warn($"map screenshot refused: {NativeStrings.LastError()}");
-            return false;
-        }
-        Log.Info("map screenshot " + path);
-        return true;
+        Log.Warn($"map screenshot refused: {(View == 0 ? "there is no map view" : NativeStrings.LastError())}");
+        return false;
     }
 
     /// <summary>Frees the view (window closing, or the control unloaded).</summary>
@@ -115,7 +107,7 @@ public sealed unsafe partial class MapHost : UserControl
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        if (root == null && XamlRoot != null)
+        if (root == null)
         {
             root = XamlRoot;
             root.Changed += OnRootChanged;
@@ -124,13 +116,7 @@ public sealed unsafe partial class MapHost : UserControl
     }
 
     // The scale changes when the window moves to a display of another DPI.
-    private void OnRootChanged(XamlRoot sender, XamlRootChangedEventArgs e)
-    {
-        if (sender.RasterizationScale != scale)
-        {
-            Fit();
-        }
-    }
+    private void OnRootChanged(XamlRoot sender, XamlRootChangedEventArgs e) => Fit();
 
     private static uint Px(double dips, double scale) => (uint)Math.Max(0, Math.Round(dips * scale));
 
@@ -141,7 +127,7 @@ public sealed unsafe partial class MapHost : UserControl
         {
             return;
         }
-        scale = root.RasterizationScale;
+        double scale = root.RasterizationScale;
         if (View != 0)
         {
             Native.ViewResize(View, Px(ActualWidth, scale), Px(ActualHeight, scale), (float)scale);
@@ -187,7 +173,6 @@ public sealed unsafe partial class MapHost : UserControl
             PointerUpdateKind.MiddleButtonPressed or PointerUpdateKind.MiddleButtonReleased => 2,
             _ => 0,
         };
-        int clicks = 0;
         if (kind == Sm.PointerDown)
         {
             // The second press of a double click: same button, within the system's time and a few DIPs.
@@ -201,10 +186,7 @@ public sealed unsafe partial class MapHost : UserControl
             CapturePointer(e.Pointer);
             Focus(FocusState.Pointer);
         }
-        if (kind == Sm.PointerDown || kind == Sm.PointerUp)
-        {
-            clicks = pressClicks;
-        }
+        int clicks = kind is Sm.PointerDown or Sm.PointerUp ? pressClicks : 0;
         if (kind == Sm.PointerUp)
         {
             ReleasePointerCapture(e.Pointer);
@@ -215,7 +197,7 @@ public sealed unsafe partial class MapHost : UserControl
             X = (float)p.X,
             Y = (float)p.Y,
             Button = button,
-            Modifiers = Mods(e.KeyModifiers),
+            Modifiers = Mods(),
             WheelDx = point.Properties.IsHorizontalMouseWheel ? point.Properties.MouseWheelDelta : 0,
             WheelDy = point.Properties.IsHorizontalMouseWheel ? 0 : point.Properties.MouseWheelDelta,
             PointerType = (int)e.Pointer.PointerDeviceType,
@@ -248,7 +230,7 @@ public sealed unsafe partial class MapHost : UserControl
         };
         if (key != Sm.KeyNone)
         {
-            e.Handled = Key(key, KeyMods());
+            e.Handled = Key(key, Mods());
         }
     }
 
@@ -285,19 +267,11 @@ public sealed unsafe partial class MapHost : UserControl
         }
     }
 
-    private static uint Mods(VirtualKeyModifiers m)
-        => (m.HasFlag(VirtualKeyModifiers.Shift) ? Sm.ModShift : 0)
-            | (m.HasFlag(VirtualKeyModifiers.Control) ? Sm.ModCtrl : 0)
-            | (m.HasFlag(VirtualKeyModifiers.Menu) ? Sm.ModAlt : 0)
-            | (m.HasFlag(VirtualKeyModifiers.Windows) ? Sm.ModMeta : 0);
-
-    private static uint KeyMods()
+    private static uint Mods()
     {
         static bool Down(VirtualKey k) => InputKeyboardSource.GetKeyStateForCurrentThread(k).HasFlag(CoreVirtualKeyStates.Down);
-        return (Down(VirtualKey.Shift) ? Sm.ModShift : 0)
-            | (Down(VirtualKey.Control) ? Sm.ModCtrl : 0)
-            | (Down(VirtualKey.Menu) ? Sm.ModAlt : 0)
-            | (Down(VirtualKey.LeftWindows) || Down(VirtualKey.RightWindows) ? Sm.ModMeta : 0);
+        return (Down(VirtualKey.Shift) ? Sm.ModShift : 0) | (Down(VirtualKey.Control) ? Sm.ModCtrl : 0)
+            | (Down(VirtualKey.Menu) ? Sm.ModAlt : 0);
     }
 
     [DllImport("user32.dll")]
