@@ -477,6 +477,7 @@ SM_API int sm_view_zoom_to(SmView* view, int node);
 SM_API int sm_view_zoom_out(SmView* view);
 SM_API int sm_view_zoom_root(const SmView* view); /* the node the view shows the inside of */
 SM_API int sm_view_pointer(SmView* view, const SmPointerEvent* event);
+/* 1 when the view took the key (it changed something or raised an event), 0 when it did not. */
 SM_API int sm_view_key(SmView* view, const SmKeyEvent* event);
 /* The next event the input raised: 1 with out filled, 0 when there is none. */
 SM_API int sm_view_next_event(SmView* view, SmViewEvent* out);

@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Media;
 using SpaceMap.Interop;
 using SpaceMap.Models;
 using System;
-using System.Runtime.InteropServices;
 using Windows.System;
 using Windows.UI.Core;
 
@@ -177,7 +176,7 @@ public sealed unsafe partial class MapHost : UserControl
         {
             // The second press of a double click: same button, within the system's time and a few DIPs.
             long now = Environment.TickCount64;
-            bool second = pressClicks == 1 && button == pressedButton && now - pressedAt <= GetDoubleClickTime()
+            bool second = pressClicks == 1 && button == pressedButton && now - pressedAt <= Win32.GetDoubleClickTime()
                 && Math.Abs(p.X - pressedWhere.X) <= DoubleClickDips && Math.Abs(p.Y - pressedWhere.Y) <= DoubleClickDips;
             pressClicks = second ? 2 : 1;
             pressedAt = now;
@@ -273,7 +272,4 @@ public sealed unsafe partial class MapHost : UserControl
         return (Down(VirtualKey.Shift) ? Sm.ModShift : 0) | (Down(VirtualKey.Control) ? Sm.ModCtrl : 0)
             | (Down(VirtualKey.Menu) ? Sm.ModAlt : 0);
     }
-
-    [DllImport("user32.dll")]
-    private static extern uint GetDoubleClickTime();
 }

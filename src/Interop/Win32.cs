@@ -53,6 +53,9 @@ internal static class Win32
     public static extern bool SetForegroundWindow(nint hwnd);
 
     [DllImport("user32.dll")]
+    public static extern uint GetDoubleClickTime();
+
+    [DllImport("user32.dll")]
     public static extern bool GetWindowRect(nint hwnd, out RECT rect);
 
     [DllImport("user32.dll")]
