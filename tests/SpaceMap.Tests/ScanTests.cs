@@ -1,0 +1,121 @@
+using SpaceMap.Interop;
+using SpaceMap.Models;
+
+namespace SpaceMap.Tests;
+
+public class ScanTests
+{
+    static readonly AppSettings Logical = new() { SizeMode = "logical" };
+
+    static int IdOf(Outcome o, string rel) =>
+        Enumerable.Range(0, o.Arrays.Length).Single(i => o.RelativePathOf(i) == rel);
+
+    static unsafe byte FlagsOf(Outcome o, int id) => o.Arrays.Flags[id];
+
+    static Outcome ScanDone(ScanSession session, string root, AppSettings settings)
+    {
+        Runtime.Start();
+        Assert.Equal(Phase.Done, new Pump().Scan(session, root, settings));
+        return session.TakeOutcome();
+    }
+
+    [Fact]
+    public unsafe void ScanBuildsTheTreeWithSizesSummedAndBiggestFirst()
+    {
+        using var dir = new TempDir();
+        dir.Make("a/one.bin", 1000);
+        dir.Make("a/b/two.bin", 3000);
+        dir.Make("c.bin", 500);
+        dir.Make("empty");
+        var session = new ScanSession();
+        using var o = ScanDone(session, dir.Path + "/", Logical);
+
+        Assert.Equal((3L, 3L, 4500L, 0L), (session.Progress.Files, session.Progress.Dirs, session.Progress.Logical, session.Progress.Errors));
+        Assert.Equal(dir.Path, NativeStrings.FromUtf8(Native.TreeRootPath(o.Tree)));
+        Assert.Equal(dir.Path, o.PathOf(0));
+        Assert.Equal("", o.RelativePathOf(0));
+        Assert.Equal(4500, o.BytesOf(0));
+        Assert.Equal((3u, 3u), (o.Arrays.FileCount[0], o.Arrays.DirCount[0]));
+
+        var a = IdOf(o, "a");
+        var two = IdOf(o, "a/b/two.bin");
+        Assert.Equal(4000, o.BytesOf(a));
+        Assert.True(o.IsDir(a));
+        Assert.False(o.IsDir(two));
+        Assert.Equal("two.bin", o.NameOf(two));
+        Assert.Equal(IdOf(o, "a/b"), o.ParentOf(two));
+        Assert.Equal(Path.Combine(dir.Path, "a", "b", "two.bin"), o.PathOf(two));
+        Assert.Equal(new[] { a, IdOf(o, "c.bin"), IdOf(o, "empty") },
+            Enumerable.Range(o.Arrays.ChildStart[0], o.Arrays.ChildCount[0]).Select(i => o.Arrays.ChildOrder[i]));
+        Assert.Equal("", o.PathOf(o.Arrays.Length));
+        Assert.Equal(-1, Native.TreePath(o.Tree, -1, null, 0));
+    }
+
+    [Fact]
+    public void SkipFoldersFromTheSettingsAreLeftOut()
+    {
+        using var dir = new TempDir();
+        dir.Home();
+        dir.Make("scan/keep/x.bin", 100);
+        dir.Make("scan/skip/y.bin", 1000);
+        using var o = ScanDone(new ScanSession(), Path.Combine(dir.Path, "scan"),
+            new AppSettings { SizeMode = "logical", SkipFolders = ["~/scan/skip/"] });
+
+        Assert.Equal(100, o.BytesOf(0));
+        Assert.Equal(Sm.NodeDir | Sm.NodeExcluded, FlagsOf(o, IdOf(o, "skip")));
+        Assert.Equal(Sm.NodeDir, FlagsOf(o, IdOf(o, "keep")));
+    }
+
+    [Fact]
+    public void AnUnreadableFolderIsAnErrorAndTheScanGoesOn()
+    {
+        using var dir = new TempDir();
+        dir.Make("locked/f.bin", 10);
+        dir.Make("open/g.bin", 20);
+        var locked = Path.Combine(dir.Path, "locked");
+        File.SetUnixFileMode(locked, UnixFileMode.None);
+        // Root reads any folder: nothing to test there.
+        try { Directory.GetFiles(locked); return; } catch (UnauthorizedAccessException) { }
+        var session = new ScanSession();
+        using var o = ScanDone(session, dir.Path, Logical);
+
+        Assert.Equal(1, session.Progress.Errors);
+        Assert.Equal(20, o.BytesOf(0));
+        Assert.Equal(Sm.NodeDir | Sm.NodeError, FlagsOf(o, IdOf(o, "locked")));
+    }
+
+    [Fact]
+    public async Task SnapshotIsPartialAndCancelEndsTheScan()
+    {
+        Runtime.Start();
+        using var dir = new TempDir();
+        for (var i = 0; i < 300; i++) dir.Make($"d{i}/e/f.bin", 10);
+        var pump = new Pump();
+        var session = new ScanSession();
+        Assert.True(session.Start(dir.Path, "", true, Logical));
+        session.Cancel();
+        var copy = session.Snapshot();
+        Assert.True(pump.Until(() => copy.IsCompleted));
+        using (var o = await copy)
+        {
+            Assert.True(o.Partial);
+            Assert.All(Enumerable.Range(0, o.Arrays.Length), i => Assert.NotEqual(0, FlagsOf(o, i) & Sm.NodePartial));
+            Assert.True(o.Arrays.Length < 900);
+        }
+        Assert.True(pump.Until(() => session.Poll(Logical) != null));
+        Assert.Equal(Phase.Cancelled, session.Phase);
+    }
+
+    [Fact]
+    public void StartRefusesAMissingFolderAndAFile()
+    {
+        Runtime.Start();
+        using var dir = new TempDir();
+        var session = new ScanSession();
+        Assert.False(session.Start(Path.Combine(dir.Path, "nowhere"), "", true, Logical));
+        Assert.Contains("no such folder", session.Error);
+        Assert.False(session.Start(dir.Make("file.bin", 1), "", true, Logical));
+        Assert.Contains("not a folder", session.Error);
+        Assert.Equal(Phase.Failed, session.Phase);
+    }
+}
