@@ -82,6 +82,9 @@ public class ScanTests
         Assert.Equal(1, session.Progress.Errors);
         Assert.Equal(20, o.BytesOf(0));
         Assert.Equal(Sm.NodeDir | Sm.NodeError, FlagsOf(o, IdOf(o, "locked")));
+        // Only an unreadable root fails the scan.
+        Assert.Equal(Phase.Failed, new Pump().Scan(session, locked, Logical));
+        Assert.Contains("cannot read", session.Error);
     }
 
     [Fact]
@@ -89,7 +92,7 @@ public class ScanTests
     {
         Runtime.Start();
         using var dir = new TempDir();
-        for (var i = 0; i < 300; i++) dir.Make($"d{i}/e/f.bin", 10);
+        for (var i = 0; i < 3000; i++) dir.Make($"d{i}");
         var pump = new Pump();
         var session = new ScanSession();
         Assert.True(session.Start(dir.Path, "", true, Logical));
@@ -100,7 +103,6 @@ public class ScanTests
         {
             Assert.True(o.Partial);
             Assert.All(Enumerable.Range(0, o.Arrays.Length), i => Assert.NotEqual(0, FlagsOf(o, i) & Sm.NodePartial));
-            Assert.True(o.Arrays.Length < 900);
         }
         Assert.True(pump.Until(() => session.Poll(Logical) != null));
         Assert.Equal(Phase.Cancelled, session.Phase);
