@@ -216,7 +216,8 @@ public sealed partial class MainPage : UserControl
 
     internal bool SetView(ViewMode mode)
     {
-        if (mode < ViewMode.Blocks || mode > ViewMode.List || (mode != ViewMode.List && Map.View == 0))
+        // A map with room but no view: the renderer failed, and only the list is left.
+        if (mode < ViewMode.Blocks || mode > ViewMode.List || (mode != ViewMode.List && Map.View == 0 && Map.ActualWidth > 0))
             return false;
         Mode = mode;
         bool list = mode == ViewMode.List;
@@ -277,10 +278,13 @@ public sealed partial class MainPage : UserControl
         Zoomed(node);
     }
 
-    // The zoom root moved: the path bar, the list and the scale follow it.
+    // The zoom root moved: the path bar, the list and the scale follow it. Like the view, a zoom
+    // forgets what was hovered and selected.
     void Zoomed(int node)
     {
         zoomRoot = node;
+        hovered = selected = -1;
+        HoverText.Text = "";
         var o = Outcome;
         var crumbs = new List<Crumb>();
         for (int n = node; o != null && n >= 0; n = o.ParentOf(n)) crumbs.Insert(0, new Crumb(o.NameOf(n), n));
@@ -339,6 +343,10 @@ public sealed partial class MainPage : UserControl
     {
         var o = Outcome;
         if (o == null) return;
+        // Keys and clicks move the view's zoom without an event of their own: the path bar
+        // catches up first, as the event came after the move.
+        int root = Map.View == 0 ? -1 : Native.ViewZoomRoot(Map.View);
+        if (root >= 0 && root != zoomRoot) Zoomed(root);
         int node = e.Target.Kind == Sm.TargetNode && e.Target.Node < o.Arrays.Length ? e.Target.Node : -1;
         switch (e.Kind)
         {
@@ -350,7 +358,7 @@ public sealed partial class MainPage : UserControl
                 Select(node);
                 break;
             case Sm.EventActivate:
-                if (node >= 0 && o.IsDir(node)) ZoomToNode(node);
+                if (node >= 0 && node != zoomRoot && o.IsDir(node)) ZoomToNode(node);
                 break;
             case Sm.EventContextMenu:
                 if (node >= 0) ShowMenu(node, e.X, e.Y);
@@ -359,9 +367,6 @@ public sealed partial class MainPage : UserControl
                 if (node >= 0) GuideMarker(node);
                 break;
         }
-        // Keys move the view's zoom without an event of their own: the path bar catches up here.
-        int root = Map.View == 0 ? -1 : Native.ViewZoomRoot(Map.View);
-        if (root >= 0 && root != zoomRoot) Zoomed(root);
     }
 
     void Select(int node)
