@@ -97,12 +97,7 @@ SM_API int sm_format_short_date(int64_t unix_ms, char* buf, size_t cap)
     static const char* months[] = {"Jan", "Feb", "Mar", "Apr", "May", "Jun",
                                    "Jul", "Aug", "Sep", "Oct", "Nov", "Dec"};
     time_t t = (time_t)(unix_ms / 1000);
-    struct tm local;
-#ifdef _WIN32
-    localtime_s(&local, &t);
-#else
-    localtime_r(&t, &local);
-#endif
+    struct tm local = sm_local_time(t);
     char text[32];
     snprintf(text, sizeof text, "%d %s %d", local.tm_mday, months[local.tm_mon], local.tm_year + 1900);
     return sm_fill(buf, cap, text);

@@ -5,6 +5,7 @@
 #include "spacemap.h"
 
 #include <cstdint>
+#include <ctime>
 #include <string>
 #include <vector>
 
@@ -16,6 +17,9 @@ int sm_fill(char* buf, size_t cap, const std::string& text);
 
 // Copies text into a fixed struct buffer, cut on a UTF-8 boundary, always terminated.
 void sm_copy(char* dst, size_t cap, const std::string& text);
+
+// A time in this machine's time zone, the same on every platform.
+struct tm sm_local_time(time_t t);
 
 // The SmInitOptions.GfxFlags the runtime was started with (SM_GFX_* of Sm.cs: 1 WARP, 2 debug).
 uint32_t sm_gfx_flags();

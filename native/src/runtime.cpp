@@ -42,6 +42,17 @@ void sm_copy(char* dst, size_t cap, const std::string& text)
     dst[n] = 0;
 }
 
+struct tm sm_local_time(time_t t)
+{
+    struct tm local;
+#ifdef _WIN32
+    localtime_s(&local, &t);
+#else
+    localtime_r(&t, &local);
+#endif
+    return local;
+}
+
 uint32_t sm_gfx_flags()
 {
     return gfxFlags;
@@ -92,12 +103,7 @@ SM_API void sm_log(int level, const char* message)
     auto now = std::chrono::system_clock::now();
     auto ms = std::chrono::duration_cast<std::chrono::milliseconds>(now.time_since_epoch()).count() % 1000;
     time_t t = std::chrono::system_clock::to_time_t(now);
-    struct tm local;
-#ifdef _WIN32
-    localtime_s(&local, &t);
-#else
-    localtime_r(&t, &local);
-#endif
+    struct tm local = sm_local_time(t);
     char stamp[32];
     strftime(stamp, sizeof stamp, "%Y-%m-%d %H:%M:%S", &local);
     std::lock_guard<std::mutex> hold(logLock);
