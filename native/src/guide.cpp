@@ -237,6 +237,10 @@ std::string refusal(const SmClearing& c, int id)
         const SmGuideRuleInfo* rule = ruleAt(c, at);
         if (rule != nullptr && rule->Verdict == SM_VERDICT_SAFE) open = true;
     }
+    // A scan started inside a protected root (C:\Windows\System32): the root's own ancestors.
+    for (int n = (int)c.root.size() - 1; n > 0 && !open; n--)
+        for (auto& e : c.set->entries)
+            if (e.inside && matches(e.pattern, path, n)) return fullPath(t, id) + " is protected: " + e.entry.Reason;
     return "";
 }
 }
