@@ -55,7 +55,9 @@ std::string trash(const char* path, SmClearResult& r)
     SHFILEOPSTRUCTW op{};
     op.wFunc = FO_DELETE;
     op.pFrom = from.c_str();
-    op.fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_NOERRORUI | FOF_SILENT;
+    // What the bin cannot take (USB sticks, shares, items too big) is asked about, not deleted for
+    // good; a no aborts it.
+    op.fFlags = FOF_ALLOWUNDO | FOF_WANTNUKEWARNING | FOF_NOCONFIRMATION | FOF_NOERRORUI | FOF_SILENT;
     int rc = SHFileOperationW(&op);
     if (rc != 0 || op.fAnyOperationsAborted) return "The Recycle Bin refused it (error " + std::to_string(rc) + ")";
     r.Outcome = SM_CLEAR_TRASHED;
