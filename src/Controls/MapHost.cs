@@ -42,6 +42,8 @@ public sealed unsafe partial class MapHost : UserControl
         PointerReleased += (_, e) => OnPointer(e, Sm.PointerUp);
         PointerExited += (_, e) => OnPointer(e, Sm.PointerLeave);
         PointerCanceled += (_, e) => OnPointer(e, Sm.PointerCancel);
+        // A capture lost mid-drag (a dialog, Alt+Tab) ends the gesture as a cancel would.
+        PointerCaptureLost += (_, e) => OnPointer(e, Sm.PointerCancel);
         PointerWheelChanged += (_, e) => OnPointer(e, Sm.PointerWheel);
         KeyDown += OnKeyDown;
     }

@@ -124,7 +124,7 @@ internal static class Win32
             encoder.FlushAsync().AsTask().GetAwaiter().GetResult();
             return true;
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or COMException)
         {
             return false;
         }

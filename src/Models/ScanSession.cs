@@ -118,7 +118,8 @@ internal sealed class ScanSession
                     });
             }
         }
-        foreach (var f in settings.Folders)
+        // A copy: on the worker, the UI thread may remember a folder while this reads.
+        foreach (var f in settings.Folders.ToArray())
         {
             var entry = new VolumeEntry { Path = f, Label = TextRules.BaseName(f), Folder = true };
             SmDiskSpace space;
@@ -160,10 +161,12 @@ internal sealed class ScanSession
             else if (o.CompareWith(o.PickBaseline(compareWith)).HasValue)
             {
                 SmHeadline headline;
-                Native.DiffHeadline(o.Diff, &headline);
-                h.Delta = headline.Total;
-                h.DeltaSinceMs = headline.SinceUnixMs;
-                if (headline.Count > 0) { var part = headline.Part(0); h.Mostly = NativeStrings.Fixed(part.Name, 256); }
+                if (Native.DiffHeadline(o.Diff, &headline) == 0)
+                {
+                    h.Delta = headline.Total;
+                    h.DeltaSinceMs = headline.SinceUnixMs;
+                    if (headline.Count > 0) { var part = headline.Part(0); h.Mostly = NativeStrings.Fixed(part.Name, 256); }
+                }
             }
             o.Dispose();
         }

@@ -97,7 +97,7 @@ public sealed partial class MainPage
         {
             Title = entry.Kind,
             Content = body,
-            PrimaryButtonText = canMark ? entry.Action : "",
+            PrimaryButtonText = canMark ? "Mark for clearing" : "",
             CloseButtonText = "Close",
             DefaultButton = ContentDialogButton.Close,
         });
@@ -303,7 +303,7 @@ public sealed partial class MainPage
         }
         if (items.Count > 0)
         {
-            var clear = new Button { Content = "Clear", Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
+            var clear = new Button { Content = "Clear", Style = TextStyle("AccentButtonStyle") };
             clear.Click += (_, _) => ClearMarked();
             TrayHost.Children.Add(clear);
         }

@@ -141,7 +141,7 @@ public sealed partial class MainPage
             RibbonLook.Labelled => new StackPanel { Spacing = 2, Children = { icon, text } },
             _ => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { icon, text } },
         };
-        if (c.Kind == RibbonKind.Accent) b.Style = (Style)Application.Current.Resources["AccentButtonStyle"];
+        if (c.Kind == RibbonKind.Accent) b.Style = TextStyle("AccentButtonStyle");
         if (c.Kind != RibbonKind.Menu) b.Click += (_, _) => Invoke(c);
         b.AccessKey = c.Access;
         AutomationProperties.SetName(b, c.Label);

@@ -31,6 +31,9 @@ public sealed partial class MainPage : UserControl
     bool stopped;
     bool settled = true;
     int sortColumn, sortDir;
+    readonly Button[] heads;
+    // The open context menu: its items name nodes of the outcome it was opened on.
+    MenuFlyout? menu;
     SmTheme theme;
     ContentDialog? dialog;
     TaskCompletionSource panels = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -47,7 +50,7 @@ public sealed partial class MainPage : UserControl
         Map.SizeChanged += (_, _) => UpdateScale();
         PathBar.ItemClicked += (_, e) => { if (e.Item is Crumb c) ZoomToNode(c.Id); };
         Movers.ItemClick += (_, e) => { if (e.ClickedItem is MoverItem m) ZoomTo(m.Path); };
-        var heads = new[] { SortName, SortSize, SortChange, SortFiles };
+        heads = [SortName, SortSize, SortChange, SortFiles];
         for (int i = 0; i < heads.Length; i++)
         {
             int column = i;
@@ -108,6 +111,7 @@ public sealed partial class MainPage : UserControl
         hovered = selected = -1;
         HoverText.Text = "";
         stopped = false;
+        menu?.Hide();
         PushAll();
         if (old != null && old != o) Retire(old, tweenMs);
         RebuildSide();
@@ -224,6 +228,9 @@ public sealed partial class MainPage : UserControl
         MapView.Visibility = list ? Visibility.Collapsed : Visibility.Visible;
         ListPane.Visibility = list ? Visibility.Visible : Visibility.Collapsed;
         HoverText.Text = "";
+        // What was selected in one view is not selected in the other: both start with none.
+        if (Map.View != 0) Map.InjectKey(Sm.KeyEscape, 0);
+        Select(-1);
         PushOptions();
         RebuildList();
         UpdateScale();
@@ -377,7 +384,7 @@ public sealed partial class MainPage : UserControl
 
     void ShowMenu(int node, float x, float y)
     {
-        var menu = new MenuFlyout();
+        menu = new MenuFlyout();
         if (Outcome!.IsDir(node))
         {
             var open = new MenuFlyoutItem { Text = "Open" };
@@ -394,7 +401,6 @@ public sealed partial class MainPage : UserControl
     {
         sortColumn = Math.Clamp(column, 0, Heads.Length - 1);
         sortDir = Math.Clamp(dir, 0, 2);
-        var heads = new[] { SortName, SortSize, SortChange, SortFiles };
         for (int i = 0; i < heads.Length; i++)
             heads[i].Content = Heads[i] + (i != sortColumn || sortDir == 0 ? "" : sortDir == 1 ? " ▲" : " ▼");
         RebuildList();
@@ -424,7 +430,7 @@ public sealed partial class MainPage : UserControl
             Array.Sort(kids, sortDir == 1 ? by : (a, b) => by(b, a));
         }
         var rows = new List<Grid>();
-        var mono = (FontFamily)Application.Current.Resources["PlexMono"];
+        var mono = Mono;
         foreach (int node in kids)
         {
             long change = ChangeOf(o, node);
@@ -566,6 +572,7 @@ public sealed partial class MainPage : UserControl
     {
         var o = Outcome;
         if (o == null || o.Partial || o.AskedBaseline || o.Earlier.Count == 0 || Host == null || Host.WelcomeOpen
+            || Visibility != Visibility.Visible
             || AppSettings.CompareWithCode(Settings.CompareWith) != Sm.CompareAskEachTime || dialog != null)
             return;
         o.AskedBaseline = true;
