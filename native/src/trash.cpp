@@ -45,7 +45,8 @@ int each(const char** paths, int count, SmClearResult* results, Clear clear)
 }
 
 #ifdef _WIN32
-std::string trash(const char* path, SmClearResult& r)
+// Through the shell, to the Recycle Bin (undo) or for good: it deletes read-only files too.
+std::string shellDelete(const char* path, SmClearResult& r, bool undo)
 {
     // SHFileOperationW takes a list of paths, each NUL-terminated, the list ended by another NUL.
     int n = MultiByteToWideChar(CP_UTF8, 0, path, -1, nullptr, 0);
@@ -57,12 +58,18 @@ std::string trash(const char* path, SmClearResult& r)
     op.pFrom = from.c_str();
     // What the bin cannot take (USB sticks, shares, items too big) is asked about, not deleted for
     // good; a no aborts it.
-    op.fFlags = FOF_ALLOWUNDO | FOF_WANTNUKEWARNING | FOF_NOCONFIRMATION | FOF_NOERRORUI | FOF_SILENT;
+    op.fFlags = (undo ? FOF_ALLOWUNDO | FOF_WANTNUKEWARNING : 0) | FOF_NOCONFIRMATION | FOF_NOERRORUI | FOF_SILENT;
     int rc = SHFileOperationW(&op);
-    if (rc != 0 || op.fAnyOperationsAborted) return "The Recycle Bin refused it (error " + std::to_string(rc) + ")";
-    r.Outcome = SM_CLEAR_TRASHED;
-    sm_copy(r.TrashedTo, sizeof r.TrashedTo, "Recycle Bin");
+    if (rc != 0 || op.fAnyOperationsAborted)
+        return (undo ? "The Recycle Bin refused it (error " : "Cannot delete it (error ") + std::to_string(rc) + ")";
+    r.Outcome = undo ? SM_CLEAR_TRASHED : SM_CLEAR_DELETED;
+    if (undo) sm_copy(r.TrashedTo, sizeof r.TrashedTo, "Recycle Bin");
     return "";
+}
+
+std::string trash(const char* path, SmClearResult& r)
+{
+    return shellDelete(path, r, true);
 }
 #else
 fs::path trashDir()
@@ -138,11 +145,15 @@ SM_API int sm_trash_paths(const char** paths, int count, SmClearResult* results)
 SM_API int sm_delete_paths(const char** paths, int count, SmClearResult* results)
 {
     return each(paths, count, results, [](const char* path, SmClearResult& r) {
+#ifdef _WIN32
+        return shellDelete(path, r, false);
+#else
         std::error_code ec;
         fs::remove_all(fs::u8path(path), ec);
         if (ec) return "Cannot delete it: " + ec.message();
         r.Outcome = SM_CLEAR_DELETED;
         return std::string();
+#endif
     });
 }
 
