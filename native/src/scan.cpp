@@ -61,8 +61,9 @@ std::string narrow(const wchar_t* w)
     return s;
 }
 
-// Reparse points (junctions, symbolic links, folders mounting another volume) are links and never
-// walked, so a walk cannot leave its volume and the entries carry no device.
+// Junctions, symbolic links and folders mounting another volume are links and never walked, so a
+// walk cannot leave its volume and the entries carry no device. Other reparse points (cloud files,
+// deduplicated or compressed ones) are plain files and folders.
 uint64_t deviceOf(const std::string&)
 {
     return 0;
@@ -85,8 +86,9 @@ bool listDir(const std::string& path, std::vector<Entry>& out, std::string& erro
         Entry e;
         e.name = narrow(found.cFileName);
         DWORD attributes = found.dwFileAttributes;
-        e.flags = attributes & FILE_ATTRIBUTE_REPARSE_POINT ? SM_NODE_LINK
-            : attributes & FILE_ATTRIBUTE_DIRECTORY ? SM_NODE_DIR : 0;
+        bool link = attributes & FILE_ATTRIBUTE_REPARSE_POINT
+            && (found.dwReserved0 == IO_REPARSE_TAG_SYMLINK || found.dwReserved0 == IO_REPARSE_TAG_MOUNT_POINT);
+        e.flags = link ? SM_NODE_LINK : attributes & FILE_ATTRIBUTE_DIRECTORY ? SM_NODE_DIR : 0;
         if (!(attributes & FILE_ATTRIBUTE_DIRECTORY))
         {
             e.logical = (int64_t)found.nFileSizeHigh << 32 | found.nFileSizeLow;
