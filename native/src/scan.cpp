@@ -247,7 +247,8 @@ void walk(SmScan* s)
         std::vector<Entry> entries;
         std::string error;
         bool read = listDir(d.path, entries, error);
-        std::string prefix = d.path.back() == separator ? d.path : d.path + separator;
+        // A drive root keeps the separator it was given: "C:/" as well as "C:\".
+        std::string prefix = d.path.back() == '/' || d.path.back() == '\\' ? d.path : d.path + separator;
         bool open = o.MaxDepth < 0 || d.depth + 1 < o.MaxDepth;
 
         std::lock_guard<std::mutex> hold(s->lock);
