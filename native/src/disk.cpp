@@ -25,33 +25,10 @@ struct Space
 };
 
 #ifdef _WIN32
-std::wstring wide(const std::string& text)
-{
-    std::wstring w(text.size() + 1, L'\0');
-    int n = MultiByteToWideChar(CP_UTF8, 0, text.c_str(), -1, &w[0], (int)w.size());
-    w.resize(n > 0 ? n - 1 : 0);
-    return w;
-}
-
-std::string utf8(const wchar_t* text)
-{
-    char out[1024];
-    return WideCharToMultiByte(CP_UTF8, 0, text, -1, out, sizeof out, nullptr, nullptr) > 0 ? out : "";
-}
-
-std::string errorText(DWORD code)
-{
-    wchar_t text[512];
-    DWORD n = FormatMessageW(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, nullptr,
-        code, 0, text, 512, nullptr);
-    while (n > 0 && (text[n - 1] == L'\r' || text[n - 1] == L'\n' || text[n - 1] == L'.')) text[--n] = 0;
-    return n > 0 ? utf8(text) : "error " + std::to_string(code);
-}
-
 // The space, file system and label of the volume holding path.
 int spaceOf(const std::string& path, Space& out)
 {
-    std::wstring w = wide(path);
+    std::wstring w = sm_wide(path);
     wchar_t volume[MAX_PATH + 1], label[MAX_PATH + 1] = L"", fsName[MAX_PATH + 1] = L"";
     ULARGE_INTEGER available, total, free;
     if (GetFileAttributesW(w.c_str()) == INVALID_FILE_ATTRIBUTES ||
@@ -60,15 +37,15 @@ int spaceOf(const std::string& path, Space& out)
     {
         DWORD code = GetLastError();
         bool missing = code == ERROR_FILE_NOT_FOUND || code == ERROR_PATH_NOT_FOUND;
-        return sm_fail(missing ? SM_E_NOT_FOUND : SM_E_IO, path + ": " + errorText(code));
+        return sm_fail(missing ? SM_E_NOT_FOUND : SM_E_IO, path + ": " + sm_win_error(code));
     }
     // A drive with no label, or one that refuses the question, keeps the space it gave.
     GetVolumeInformationW(volume, label, MAX_PATH + 1, nullptr, nullptr, nullptr, fsName, MAX_PATH + 1);
     out.total = (int64_t)total.QuadPart;
     out.free = (int64_t)free.QuadPart;
     out.available = (int64_t)available.QuadPart;
-    out.fsType = utf8(fsName);
-    out.label = utf8(label);
+    out.fsType = sm_utf8(fsName);
+    out.label = sm_utf8(label);
     return SM_OK;
 }
 #else
@@ -216,7 +193,7 @@ SM_API int sm_volume_list(SmVolume* out, int cap)
             : type == DRIVE_REMOTE ? SM_VOLUME_NETWORK : -1;
         Space space;
         // An empty card reader or disc drive has no space to show: it is left out.
-        if (kind >= 0 && spaceOf(utf8(d), space) == SM_OK) rows.push_back(row(utf8(d), space, kind));
+        if (kind >= 0 && spaceOf(sm_utf8(d), space) == SM_OK) rows.push_back(row(sm_utf8(d), space, kind));
     }
 #else
     // Real file systems only: those on a /dev device (loop devices are mounted images such as

@@ -21,6 +21,13 @@ void sm_copy(char* dst, size_t cap, const std::string& text);
 // A time in this machine's time zone, the same on every platform.
 struct tm sm_local_time(time_t t);
 
+#ifdef _WIN32
+// UTF-8 <-> UTF-16 for the wide Windows calls, and a Windows error code's text in UTF-8.
+std::wstring sm_wide(const std::string& text);
+std::string sm_utf8(const wchar_t* text);
+std::string sm_win_error(unsigned long code);
+#endif
+
 // The SmInitOptions.GfxFlags the runtime was started with (SM_GFX_* of Sm.cs: 1 WARP, 2 debug).
 uint32_t sm_gfx_flags();
 

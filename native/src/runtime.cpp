@@ -53,6 +53,34 @@ struct tm sm_local_time(time_t t)
     return local;
 }
 
+#ifdef _WIN32
+std::wstring sm_wide(const std::string& text)
+{
+    std::wstring w(text.size() + 1, L'\0');
+    int n = MultiByteToWideChar(CP_UTF8, 0, text.c_str(), -1, &w[0], (int)w.size());
+    w.resize(n > 0 ? n - 1 : 0);
+    return w;
+}
+
+std::string sm_utf8(const wchar_t* text)
+{
+    int n = WideCharToMultiByte(CP_UTF8, 0, text, -1, nullptr, 0, nullptr, nullptr);
+    std::string s(n, '\0');
+    WideCharToMultiByte(CP_UTF8, 0, text, -1, &s[0], n, nullptr, nullptr);
+    s.resize(n > 0 ? n - 1 : 0);
+    return s;
+}
+
+std::string sm_win_error(unsigned long code)
+{
+    wchar_t text[512];
+    DWORD n = FormatMessageW(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, nullptr,
+        code, 0, text, 512, nullptr);
+    while (n > 0 && (text[n - 1] == L'\r' || text[n - 1] == L'\n' || text[n - 1] == L'.')) text[--n] = 0;
+    return n > 0 ? sm_utf8(text) : "error " + std::to_string(code);
+}
+#endif
+
 uint32_t sm_gfx_flags()
 {
     return gfxFlags;
@@ -72,9 +100,7 @@ SM_API int sm_init(const SmInitOptions* options)
     {
 #ifdef _WIN32
         // The path is UTF-8; Windows opens it through its UTF-16 form.
-        std::wstring wide(strlen(options->LogFile) + 1, L'\0');
-        int n = MultiByteToWideChar(CP_UTF8, 0, options->LogFile, -1, &wide[0], (int)wide.size());
-        logFile = n > 0 ? _wfopen(wide.c_str(), L"a") : nullptr;
+        logFile = _wfopen(sm_wide(options->LogFile).c_str(), L"a");
 #else
         logFile = fopen(options->LogFile, "a");
 #endif

@@ -45,22 +45,6 @@ const int hardLinkDetection = 0; // a file's link count costs an open per file h
 // The volume's own folder, directly under a drive root.
 const char* const systemFolders[] = {"System Volume Information"};
 
-std::wstring wide(const std::string& s)
-{
-    std::wstring w(s.size() + 1, L'\0');
-    w.resize(MultiByteToWideChar(CP_UTF8, 0, s.c_str(), -1, &w[0], (int)w.size()) - 1);
-    return w;
-}
-
-std::string narrow(const wchar_t* w)
-{
-    int n = WideCharToMultiByte(CP_UTF8, 0, w, -1, nullptr, 0, nullptr, nullptr);
-    std::string s(n, '\0');
-    WideCharToMultiByte(CP_UTF8, 0, w, -1, &s[0], n, nullptr, nullptr);
-    s.resize(n - 1);
-    return s;
-}
-
 // Junctions, symbolic links and folders mounting another volume are links and never walked, so a
 // walk cannot leave its volume and the entries carry no device. Other reparse points (cloud files,
 // deduplicated or compressed ones) are plain files and folders.
@@ -77,14 +61,14 @@ bool listDir(const std::string& path, std::vector<Entry>& out, std::string& erro
     // Deep folders pass MAX_PATH; only the \\?\ form of a drive path opens them.
     if (dir.size() > 2 && dir[1] == ':') dir = "\\\\?\\" + dir;
     WIN32_FIND_DATAW found;
-    HANDLE h = FindFirstFileExW(wide(dir + "*").c_str(), FindExInfoBasic, &found, FindExSearchNameMatch,
+    HANDLE h = FindFirstFileExW(sm_wide(dir + "*").c_str(), FindExInfoBasic, &found, FindExSearchNameMatch,
         nullptr, FIND_FIRST_EX_LARGE_FETCH);
-    if (h == INVALID_HANDLE_VALUE) { error = std::system_category().message((int)GetLastError()); return false; }
+    if (h == INVALID_HANDLE_VALUE) { error = sm_win_error(GetLastError()); return false; }
     do
     {
         if (wcscmp(found.cFileName, L".") == 0 || wcscmp(found.cFileName, L"..") == 0) continue;
         Entry e;
-        e.name = narrow(found.cFileName);
+        e.name = sm_utf8(found.cFileName);
         DWORD attributes = found.dwFileAttributes;
         bool link = attributes & FILE_ATTRIBUTE_REPARSE_POINT
             && (found.dwReserved0 == IO_REPARSE_TAG_SYMLINK || found.dwReserved0 == IO_REPARSE_TAG_MOUNT_POINT);
@@ -94,7 +78,7 @@ bool listDir(const std::string& path, std::vector<Entry>& out, std::string& erro
             e.logical = (int64_t)found.nFileSizeHigh << 32 | found.nFileSizeLow;
             // The size on disk after compression and sparse ranges.
             DWORD high = 0;
-            DWORD low = GetCompressedFileSizeW(wide(dir + e.name).c_str(), &high);
+            DWORD low = GetCompressedFileSizeW(sm_wide(dir + e.name).c_str(), &high);
             e.allocated = low == INVALID_FILE_SIZE && GetLastError() != NO_ERROR ? e.logical : (int64_t)high << 32 | low;
         }
         out.push_back(std::move(e));

@@ -247,7 +247,12 @@ SM_API int sm_store_clear(SmStore* store)
     for (auto& e : fs::directory_iterator(store->dir, ec))
         if (isSurveyFile(e)) files.push_back(e.path());
     for (auto& f : files)
-        if (!fs::remove(f, ec)) return sm_fail(SM_E_IO, "cannot remove " + f.u8string() + ": " + ec.message());
+        if (!fs::remove(f, ec))
+#ifdef _WIN32
+            return sm_fail(SM_E_IO, "cannot remove " + f.u8string() + ": " + sm_win_error(ec.value()));
+#else
+            return sm_fail(SM_E_IO, "cannot remove " + f.u8string() + ": " + ec.message());
+#endif
     return SM_OK;
 }
 

@@ -49,9 +49,7 @@ int each(const char** paths, int count, SmClearResult* results, Clear clear)
 std::string shellDelete(const char* path, SmClearResult& r, bool undo)
 {
     // SHFileOperationW takes a list of paths, each NUL-terminated, the list ended by another NUL.
-    int n = MultiByteToWideChar(CP_UTF8, 0, path, -1, nullptr, 0);
-    std::wstring from(n + 1, L'\0');
-    MultiByteToWideChar(CP_UTF8, 0, path, -1, &from[0], n);
+    std::wstring from = sm_wide(path) + L'\0';
     std::replace(from.begin(), from.end(), L'/', L'\\');
     SHFILEOPSTRUCTW op{};
     op.wFunc = FO_DELETE;
