@@ -141,20 +141,6 @@ std::vector<const std::string*> chain(const SmTree& t, const std::vector<std::st
     return path;
 }
 
-std::string fullPath(const SmTree& t, int id)
-{
-    std::string rel = sm_tree_rel(t, id);
-#ifdef _WIN32
-    const char sep = '\\';
-    std::replace(rel.begin(), rel.end(), '/', sep);
-#else
-    const char sep = '/';
-#endif
-    if (rel.empty()) return t.root;
-    char last = t.root.empty() ? sep : t.root.back();
-    return last == '/' || last == '\\' ? t.root + rel : t.root + sep + rel;
-}
-
 bool validId(const SmTree& t, int id)
 {
     return id >= 0 && id < (int)t.parent.size();
@@ -230,17 +216,17 @@ std::string refusal(const SmClearing& c, int id)
     bool open = false;
     for (int at = id, n = (int)path.size(); at >= 0; at = t.parent[at], n--)
     {
-        if (at != id && isMarked(c, at)) return "It is inside " + fullPath(t, at) + ", which is already marked";
+        if (at != id && isMarked(c, at)) return "It is inside " + sm_tree_full(t, at) + ", which is already marked";
         for (auto& e : c.set->entries)
             if (!open && (at == id || e.inside) && matches(e.pattern, path, n))
-                return fullPath(t, id) + " is protected: " + e.entry.Reason;
+                return sm_tree_full(t, id) + " is protected: " + e.entry.Reason;
         const SmGuideRuleInfo* rule = ruleAt(c, at);
         if (rule != nullptr && rule->Verdict == SM_VERDICT_SAFE) open = true;
     }
     // A scan started inside a protected root (C:\Windows\System32): the root's own ancestors.
     for (int n = (int)c.root.size() - 1; n > 0 && !open; n--)
         for (auto& e : c.set->entries)
-            if (e.inside && matches(e.pattern, path, n)) return fullPath(t, id) + " is protected: " + e.entry.Reason;
+            if (e.inside && matches(e.pattern, path, n)) return sm_tree_full(t, id) + " is protected: " + e.entry.Reason;
     return "";
 }
 }
@@ -423,7 +409,7 @@ SM_API int sm_clearing_marked(const SmClearing* clearing, SmMarkedItem* out, int
         item = SmMarkedItem{};
         item.Id = id;
         sm_copy(item.Name, sizeof item.Name, t.names[id]);
-        sm_copy(item.Path, sizeof item.Path, fullPath(t, id));
+        sm_copy(item.Path, sizeof item.Path, sm_tree_full(t, id));
         item.Bytes = t.allocated[id];
         item.Verdict = rule != nullptr ? rule->Verdict : SM_VERDICT_REVIEW;
         sm_copy(item.Message, sizeof item.Message,

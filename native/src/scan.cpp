@@ -39,7 +39,6 @@ struct Entry
 };
 
 #ifdef _WIN32
-const char separator = '\\';
 const char* const backend = "win32";
 const int hardLinkDetection = 0; // a file's link count costs an open per file here
 // The volume's own folder, directly under a drive root.
@@ -87,7 +86,6 @@ bool listDir(const std::string& path, std::vector<Entry>& out, std::string& erro
     return true;
 }
 #else
-const char separator = '/';
 const char* const backend = "posix";
 const int hardLinkDetection = 1;
 // The kernel's own file systems, directly under "/".
@@ -232,7 +230,7 @@ void walk(SmScan* s)
         std::string error;
         bool read = listDir(d.path, entries, error);
         // A drive root keeps the separator it was given: "C:/" as well as "C:\".
-        std::string prefix = d.path.back() == '/' || d.path.back() == '\\' ? d.path : d.path + separator;
+        std::string prefix = d.path.back() == '/' || d.path.back() == '\\' ? d.path : d.path + sm_separator;
         bool open = o.MaxDepth < 0 || d.depth + 1 < o.MaxDepth;
 
         std::lock_guard<std::mutex> hold(s->lock);

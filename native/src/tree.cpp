@@ -5,12 +5,6 @@
 
 namespace
 {
-#ifdef _WIN32
-const char separator = '\\';
-#else
-const char separator = '/';
-#endif
-
 bool valid(const SmTree* tree, int id)
 {
     return tree != nullptr && id >= 0 && id < (int)tree->names.size();
@@ -27,6 +21,19 @@ std::string sm_tree_rel(const SmTree& tree, int id)
     std::string rel;
     for (; id > 0; id = tree.parent[id]) rel = rel.empty() ? tree.names[id] : tree.names[id] + "/" + rel;
     return rel;
+}
+
+std::string sm_tree_full(const SmTree& tree, int id)
+{
+    std::string path = tree.root;
+    if (id > 0)
+    {
+        std::string rel = sm_tree_rel(tree, id);
+        std::replace(rel.begin(), rel.end(), '/', sm_separator);
+        if (path.back() != '/' && path.back() != '\\') path += sm_separator;
+        path += rel;
+    }
+    return path;
 }
 
 int sm_tree_find(const SmTree& tree, const std::string& rel)
@@ -85,15 +92,7 @@ SM_API const char* sm_tree_name(const SmTree* tree, int id)
 SM_API int sm_tree_path(const SmTree* tree, int id, char* buf, int cap)
 {
     if (!valid(tree, id)) return badId("sm_tree_path", id);
-    std::string path = tree->root;
-    if (id > 0)
-    {
-        std::string rel = sm_tree_rel(*tree, id);
-        std::replace(rel.begin(), rel.end(), '/', separator);
-        if (path.back() != '/' && path.back() != '\\') path += separator;
-        path += rel;
-    }
-    return sm_fill(buf, cap > 0 ? cap : 0, path);
+    return sm_fill(buf, cap > 0 ? cap : 0, sm_tree_full(*tree, id));
 }
 
 SM_API int sm_tree_relative_path(const SmTree* tree, int id, char* buf, int cap)
