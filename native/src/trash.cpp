@@ -113,9 +113,8 @@ std::string trash(const char* path, SmClearResult& r)
         if (fd < 0 && errno == EEXIST) continue;
         if (fd < 0) return std::string("Cannot write to the trash: ") + strerror(errno);
         char date[32];
-        time_t now = time(nullptr);
-        struct tm local;
-        strftime(date, sizeof date, "%Y-%m-%dT%H:%M:%S", localtime_r(&now, &local));
+        struct tm local = sm_local_time(time(nullptr));
+        strftime(date, sizeof date, "%Y-%m-%dT%H:%M:%S", &local);
         std::string text = "[Trash Info]\nPath=" + encoded(from.string()) + "\nDeletionDate=" + date + "\n";
         bool written = write(fd, text.data(), text.size()) == (ssize_t)text.size();
         close(fd);
