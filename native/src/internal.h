@@ -55,6 +55,3 @@ std::string sm_tree_rel(const SmTree& tree, int id);
 
 // A node's full path: the root's, then the names down to id in the platform's separator (tree.cpp).
 std::string sm_tree_full(const SmTree& tree, int id);
-
-// The node at a root-relative path ('/' or '\\'), or -1 (tree.cpp).
-int sm_tree_find(const SmTree& tree, const std::string& rel);

@@ -36,27 +36,6 @@ std::string sm_tree_full(const SmTree& tree, int id)
     return path;
 }
 
-int sm_tree_find(const SmTree& tree, const std::string& rel)
-{
-    int id = tree.names.empty() ? -1 : 0;
-    size_t at = 0;
-    while (id >= 0 && at < rel.size())
-    {
-        size_t end = std::min(rel.find_first_of("/\\", at), rel.size());
-        std::string name = rel.substr(at, end - at);
-        at = end + 1;
-        if (name.empty()) continue;
-        int found = -1;
-        for (int i = 0; i < tree.childCount[id] && found < 0; i++)
-        {
-            int child = tree.childOrder[tree.childStart[id] + i];
-            if (tree.names[child] == name) found = child;
-        }
-        id = found;
-    }
-    return id;
-}
-
 extern "C" {
 
 SM_API int sm_tree_get_arrays(const SmTree* tree, SmTreeArrays* out)
