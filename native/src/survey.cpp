@@ -118,8 +118,6 @@ int readSurvey(const fs::path& file, SmSurvey& s, bool nodes)
         n.dir = line[0] == 'd';
         n.allocated = strtoll(line.c_str() + 1, &p, 10);
         n.logical = strtoll(p, &p, 10);
-        n.files = strtoll(p, &p, 10);
-        n.dirs = strtoll(p, &p, 10);
         n.rel = unescape(*p != 0 ? p + 1 : p);
         s.nodes.push_back(std::move(n));
     }
@@ -136,8 +134,7 @@ std::string writeSurvey(const SmSurvey& s)
     for (auto& n : numbersOf(m)) out += std::string(n.key) + ' ' + std::to_string(*n.value) + '\n';
     out += "cancelled " + std::to_string(m.Cancelled) + "\nnodes " + std::to_string(s.nodes.size()) + '\n';
     for (auto& n : s.nodes)
-        out += (n.dir ? "d " : "f ") + std::to_string(n.allocated) + ' ' + std::to_string(n.logical) + ' ' +
-            std::to_string(n.files) + ' ' + std::to_string(n.dirs) + ' ' + escape(n.rel) + '\n';
+        out += (n.dir ? "d " : "f ") + std::to_string(n.allocated) + ' ' + std::to_string(n.logical) + ' ' + escape(n.rel) + '\n';
     return out;
 }
 
@@ -186,7 +183,7 @@ SM_API SmSurvey* sm_survey_from_tree(const SmTree* tree, const SmSurveyMeta* met
     for (size_t id = 0; id < tree->allocated.size(); id++)
         if (tree->allocated[id] >= m.MinBytes || tree->logical[id] >= m.MinBytes)
             s->nodes.push_back({sm_tree_rel(*tree, (int)id), tree->allocated[id], tree->logical[id],
-                tree->fileCount[id], tree->dirCount[id], (tree->flags[id] & SM_NODE_DIR) != 0});
+                (tree->flags[id] & SM_NODE_DIR) != 0});
     return s;
 }
 

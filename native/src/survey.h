@@ -7,7 +7,7 @@
 struct SmSurveyNode
 {
     std::string rel;
-    int64_t allocated, logical, files, dirs;
+    int64_t allocated, logical;
     bool dir;
 };
 
