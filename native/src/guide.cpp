@@ -164,7 +164,7 @@ struct SmProtected
 {
     struct Entry
     {
-        SmProtectedEntry entry;
+        const char* reason; // into guarded
         Pattern pattern;
         bool inside;
     };
@@ -219,14 +219,14 @@ std::string refusal(const SmClearing& c, int id)
         if (at != id && isMarked(c, at)) return "It is inside " + sm_tree_full(t, at) + ", which is already marked";
         for (auto& e : c.set->entries)
             if (!open && (at == id || e.inside) && matches(e.pattern, path, n))
-                return sm_tree_full(t, id) + " is protected: " + e.entry.Reason;
+                return sm_tree_full(t, id) + " is protected: " + e.reason;
         const SmGuideRuleInfo* rule = ruleAt(c, at);
         if (rule != nullptr && rule->Verdict == SM_VERDICT_SAFE) open = true;
     }
     // A scan started inside a protected root (C:\Windows\System32): the root's own ancestors.
     for (int n = (int)c.root.size() - 1; n > 0 && !open; n--)
         for (auto& e : c.set->entries)
-            if (e.inside && matches(e.pattern, path, n)) return sm_tree_full(t, id) + " is protected: " + e.entry.Reason;
+            if (e.inside && matches(e.pattern, path, n)) return sm_tree_full(t, id) + " is protected: " + e.reason;
     return "";
 }
 }
@@ -337,13 +337,7 @@ SM_API SmProtected* sm_protected_create(const char* platform, const char* home)
     if (platform == nullptr || home == nullptr) { sm_fail(SM_E_INVALID_ARGUMENT, "sm_protected_create: no platform or home"); return nullptr; }
     if (std::string(platform) != "windows") { sm_fail(SM_E_UNSUPPORTED, std::string("no protected set for ") + platform); return nullptr; }
     auto* set = new SmProtected;
-    for (auto& g : guarded)
-    {
-        SmProtected::Entry e{{}, parse(g.path, home), g.inside};
-        sm_copy(e.entry.Path, sizeof e.entry.Path, g.path[0] == '~' ? home + std::string(g.path + 1) : g.path);
-        sm_copy(e.entry.Reason, sizeof e.entry.Reason, g.reason);
-        set->entries.push_back(e);
-    }
+    for (auto& g : guarded) set->entries.push_back({g.reason, parse(g.path, home), g.inside});
     return set;
 }
 
