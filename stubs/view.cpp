@@ -3,7 +3,7 @@
 // that the program's code runs. The shown level is laid out as plain squarified tiles, so that
 // hover, clicks, keys and tile look-ups work and raise their events as the real view's do.
 #include "spacemap.h"
-#include "../native/src/internal.h"
+#include "internal.h"
 
 #include <algorithm>
 #include <cmath>
