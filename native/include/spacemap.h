@@ -233,12 +233,6 @@ typedef struct SmScanProgress
     char CurrentPath[1024];
 } SmScanProgress;
 
-typedef struct SmProtectedEntry
-{
-    char Path[1024];
-    char Reason[256];
-} SmProtectedEntry;
-
 typedef struct SmSurveyRetention
 {
     int64_t KeepForMs; /* -1: forever */
