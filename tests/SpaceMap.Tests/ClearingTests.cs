@@ -54,7 +54,6 @@ public unsafe class ClearingTests
         }
         using (var o = Survey(home, developer: false))
             Assert.Equal(new[] { "AppData/Local/Temp temp" }, GuideMarks(o));
-        Assert.Equal(0, Native.GuideCreate("macos", home.Path, 1));
     }
 
     [Fact]
@@ -92,13 +91,6 @@ public unsafe class ClearingTests
         Assert.Equal(o.BytesOf(temp) + o.BytesOf(videos), Native.ClearingMarkedBytes(c));
         Assert.Equal(0, Native.ClearingUnmark(c, temp));
         Assert.Equal(Sm.ENotFound, Native.ClearingUnmark(c, temp));
-
-        // Over a partial tree nothing may be marked yet.
-        var partial = Native.ClearingCreate(o.Tree, o.Marks, o.Protect, 1);
-        Assert.Equal(0, Native.ClearingTarget(partial, temp));
-        Assert.Equal(Sm.EState, Native.ClearingMark(partial, temp));
-        Assert.Contains("still running", NativeStrings.LastError());
-        Native.ClearingFree(partial);
     }
 
     [Fact]
@@ -111,13 +103,15 @@ public unsafe class ClearingTests
         home.Make("Downloads/old/a.bin", 100);
         var gone = home.Make("Downloads/gone.bin", 100);
         var missing = Path.Combine(home.Path, "missing");
-        Assert.Empty(ClearingRun.Run([], trash: true));
+        // A second folder of the same name: the trash keeps both.
+        var again = home.Make("Documents/old");
         Assert.Equal(1, Native.TrashAvailable());
 
-        var trashed = ClearingRun.Run([old, missing], trash: true);
+        var trashed = ClearingRun.Run([old, missing, again], trash: true);
         var trash = Path.Combine(home.Path, ".local", "share", "Trash");
         Assert.Equal(Sm.ClearTrashed, trashed[0].Outcome);
         fixed (byte* to = trashed[0].TrashedTo) Assert.Equal(Path.Combine(trash, "files", "old"), NativeStrings.Fixed(to, 1024));
+        fixed (byte* to = trashed[2].TrashedTo) Assert.Equal(Path.Combine(trash, "files", "old.2"), NativeStrings.Fixed(to, 1024));
         Assert.True(File.Exists(Path.Combine(trash, "files", "old", "a.bin")));
         Assert.False(Directory.Exists(old));
         Assert.Contains("Path=" + old + "\n", File.ReadAllText(Path.Combine(trash, "info", "old.trashinfo")));

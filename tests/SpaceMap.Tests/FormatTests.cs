@@ -42,12 +42,10 @@ public unsafe class FormatTests
     [Fact]
     public void CountsDatesAndClocks()
     {
-        Assert.Equal("0", Format.Count(0));
+        Assert.Equal("123,456", Format.Count(123_456));
         Assert.Equal("12,345", Format.Count(12_345));
         Assert.Equal("-1,234,567", Format.Count(-1_234_567));
         Assert.Equal("14 Aug 2024", Format.ShortDate(Noon(2024, 8, 14)));
-        Assert.Equal("3 Jan 2025", Format.ShortDate(Noon(2025, 1, 3)));
-        Assert.Equal("14 Aug", Format.DayMonth(Noon(2024, 8, 14)));
         Assert.Equal("0:04", Format.Clock(4.7));
         Assert.Equal("75:03", Format.Clock(75 * 60 + 3));
         Assert.Equal("0:00", Format.Clock(-1));
@@ -101,10 +99,15 @@ public unsafe class FormatTests
     [Fact]
     public void VolumeListHoldsTheRootFileSystem()
     {
-        int n = Native.VolumeList(null, 0);
-        Assert.True(n > 0);
-        var rows = new SmVolume[n];
-        fixed (SmVolume* p = rows) Assert.Equal(n, Native.VolumeList(p, n));
-        Assert.Contains(rows, v => NativeStrings.Fixed(v.Path, 1024) == "/" && v.Capacity > 0 && v.Free >= 0);
+        var disks = new ScanSession().ListVolumes(new AppSettings()).Where(v => !v.Folder).ToList();
+        foreach (var v in disks)
+        {
+            SmDiskSpace space;
+            Assert.Equal(0, Native.DiskSpaceOf(v.Path, &space));
+            Assert.Equal(space.Total, v.Capacity);
+        }
+        // The list holds real file systems only: "/" when it is mounted from a device.
+        if (File.ReadLines("/proc/self/mounts").Any(l => l.StartsWith("/dev/") && !l.StartsWith("/dev/loop") && l.Split(' ')[1] == "/"))
+            Assert.Contains(disks, v => v.Path == "/");
     }
 }

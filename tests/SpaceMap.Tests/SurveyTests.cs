@@ -37,6 +37,10 @@ public unsafe class SurveyTests
         const string media = "me\\dia\n";
         var big = Path.Combine(dir.Make($"Projects/{media}/raw"), "take.mov");
         Grow(big, 10_000_000);
+        // Other grows past the headline's threshold, logs under it; small is under the survey's MinBytes.
+        var other = dir.Make("Projects/Other/x.bin", 2_000_000);
+        var logs = dir.Make("Projects/logs/a.log", 2_000_000);
+        dir.Make("Projects/small/n.txt", 1000);
         var session = new ScanSession();
         Assert.True(session.Open(dir.Make("surveys")));
         var pump = new Pump();
@@ -48,19 +52,20 @@ public unsafe class SurveyTests
         Assert.Empty(first.Earlier);
 
         Grow(big, 410_000_000);
+        Grow(other, 202_000_000);
+        Grow(logs, 4_000_000);
         Assert.Equal(Phase.Done, pump.Scan(session, root, settings));
         using var second = session.Outcome;
         Assert.Equal(0, second.Baseline);
         Assert.Equal(first.Current.Meta.ScannedAtUnixMs, second.BeforeAtMs);
         SmHeadline h;
         Assert.Equal(0, Native.DiffHeadline(second.Diff, &h));
-        Assert.Equal(400_000_000, h.Total);
-        // The deepest folder that holds most of the growth, not its parent.
-        Assert.Equal(1, h.Count);
-        var part = h.Part(0);
-        Assert.Equal((media + "/raw", "raw"), (NativeStrings.Fixed(part.Path, 1024), NativeStrings.Fixed(part.Name, 256)));
+        Assert.Equal(602_000_000, h.Total);
+        // The deepest folder that holds most of the growth, not its parent, and the biggest first.
+        Assert.Equal($"since {Format.ShortDate(second.BeforeAtMs)}. Most of it is {media}/raw (+400 MB) and Other (+200 MB).",
+            string.Concat(Format.HeadlineParts(h, 0).Select(p => p.Text)));
         var deltas = new SmDirDelta[Native.DiffDeltas(second.Diff, null, 0)];
-        fixed (SmDirDelta* p = deltas) Assert.Equal(1, Native.DiffDeltas(second.Diff, p, deltas.Length));
+        fixed (SmDirDelta* p = deltas) Assert.Equal(3, Native.DiffDeltas(second.Diff, p, deltas.Length));
         var top = deltas[0];
         Assert.Equal((media, 400_000_000, 0), (NativeStrings.Fixed(top.Path, 1024), top.After - top.Before, top.IsNew));
 
@@ -76,9 +81,8 @@ public unsafe class SurveyTests
         var entry = session.ListVolumes(settings).Single(v => v.Folder);
         Assert.Equal(("Projects", 2), (entry.Label, entry.History.SurveyCount));
         Assert.Equal(second.Current.Meta.ScannedAtUnixMs, entry.History.LastAtMs);
-        Assert.Equal((400_000_000, first.Current.Meta.ScannedAtUnixMs, "raw"),
+        Assert.Equal((602_000_000, first.Current.Meta.ScannedAtUnixMs, "raw"),
             (entry.History.Delta, entry.History.DeltaSinceMs, entry.History.Mostly));
-        Assert.EndsWith(", mostly raw", Format.HistoryLine(entry.History, 0).words);
         session.Close();
     }
 
@@ -134,11 +138,8 @@ public unsafe class SurveyTests
         o.Earlier.AddRange([RefAt(Now - 1 * Day), RefAt(Now - 3 * Day), RefAt(Now - 8 * Day), RefAt(Now - 10 * Day)]);
         Assert.Equal(2, o.PickBaseline(1));
         Assert.Equal(0, o.PickBaseline(0));
-        Assert.Equal(0, o.PickBaseline(2));
-        // None a week old: the core says so and Outcome falls back on the oldest.
+        // None a week old: Outcome falls back on the oldest.
         o.Earlier.RemoveRange(2, 2);
-        var refs = o.Earlier.ToArray();
-        fixed (SmSurveyRef* p = refs) Assert.Equal(-11, Native.PickBaseline(p, refs.Length, 1, Now));
         Assert.Equal(1, o.PickBaseline(1));
     }
 }

@@ -85,10 +85,10 @@ internal sealed class Pump : SynchronizationContext
         lock (queue) queue.Enqueue((d, state));
     }
 
-    /// <summary>Runs posted work until done() holds; false when timeoutMs passed first.</summary>
-    public bool Until(Func<bool> done, int timeoutMs = 30_000)
+    /// <summary>Runs posted work until done() holds; false when 30 s passed first.</summary>
+    public bool Until(Func<bool> done)
     {
-        var deadline = Environment.TickCount64 + timeoutMs;
+        var deadline = Environment.TickCount64 + 30_000;
         while (!done())
         {
             if (Environment.TickCount64 > deadline) return false;
@@ -105,9 +105,9 @@ internal sealed class Pump : SynchronizationContext
     /// Scans root through the session as MainWindow's 100 ms timer does (Poll until a task
     /// comes back, then its continuation) and returns the final phase.
     /// </summary>
-    public Phase Scan(ScanSession session, string root, AppSettings settings, bool folder = true)
+    public Phase Scan(ScanSession session, string root, AppSettings settings)
     {
-        Assert.True(session.Start(root, "", folder, settings), session.Error);
+        Assert.True(session.Start(root, "", true, settings), session.Error);
         Task? done = null;
         Assert.True(Until(() => (done ??= session.Poll(settings)) != null && done.IsCompleted && !session.Busy));
         return session.Phase;
