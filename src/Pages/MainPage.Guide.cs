@@ -74,19 +74,9 @@ public sealed partial class MainPage
             Log.Warn("guide: the selection has no field guide entry");
             return;
         }
-        var (background, text, border) = VerdictColors(entry.Verdict);
         var body = new StackPanel { Spacing = 12 };
         body.Children.Add(new TextBlock { Text = TextRules.MiddleEllipsis(o.PathOf(node), 60), FontFamily = Mono });
-        body.Children.Add(new Border
-        {
-            Background = background,
-            BorderBrush = border,
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(4),
-            Padding = new Thickness(8, 2, 8, 2),
-            HorizontalAlignment = HorizontalAlignment.Left,
-            Child = new TextBlock { Text = TextRules.VerdictLabel(entry.Verdict), Foreground = text },
-        });
+        body.Children.Add(VerdictChip(entry.Verdict, VerdictColors(entry.Verdict)));
         body.Children.Add(new TextBlock { Text = entry.How, TextWrapping = TextWrapping.Wrap });
         // A "trash" action is SpaceMap's own: marking the folder. Others are done elsewhere.
         bool canMark = entry.ActionId == "trash" && !clearing && Target(node) == 1;
@@ -103,6 +93,18 @@ public sealed partial class MainPage
         });
         if (answer == ContentDialogResult.Primary && Outcome == o) Mark(node);
     }
+
+    /// <summary>A verdict's words on its chip, in the colours VerdictColors gives.</summary>
+    internal static Border VerdictChip(int verdict, (Brush Background, Brush Text, Brush Border) colors) => new()
+    {
+        Background = colors.Background,
+        BorderBrush = colors.Border,
+        BorderThickness = new Thickness(1),
+        CornerRadius = new CornerRadius(4),
+        Padding = new Thickness(8, 2, 8, 2),
+        HorizontalAlignment = HorizontalAlignment.Left,
+        Child = new TextBlock { Text = TextRules.VerdictLabel(verdict), Foreground = colors.Text },
+    };
 
     internal (Brush, Brush, Brush) VerdictColors(int verdict)
     {

@@ -150,16 +150,7 @@ public sealed partial class SettingsPage : UserControl
         guideRows.Children.Clear();
         foreach (var rule in rules)
         {
-            var (background, text, border) = Host.MainVerdicts(rule.Verdict);
-            var chip = new Border
-            {
-                Background = background,
-                BorderBrush = border,
-                BorderThickness = new Thickness(1),
-                CornerRadius = new CornerRadius(4),
-                Padding = new Thickness(8, 2, 8, 2),
-                Child = new TextBlock { Text = TextRules.VerdictLabel(rule.Verdict), Foreground = text },
-            };
+            var chip = MainPage.VerdictChip(rule.Verdict, Host.MainVerdicts(rule.Verdict));
             // Developer rules apply only while developer folders are included.
             guideRows.Children.Add(new SettingsCard
             {
