@@ -4,6 +4,7 @@
 
 #include <algorithm>
 #include <map>
+#include <set>
 
 namespace
 {
@@ -68,8 +69,9 @@ const Shipped shipped[] = {
 
 // What nothing may clear. An entry that covers what is inside covers the system and the programs;
 // the others cover the folder itself only, so that what they hold stays clearable (a profile's
-// caches, a disk's Windows.old). A Safe guide rule opens its folder inside a covered root
-// (Windows\Temp), so the guide's Safe rules stay clearable.
+// caches, a disk's Windows.old). A Safe guide rule anchored at ~/ or */ opens its folder inside a
+// covered root (Windows\Temp), so those stay clearable; a folder name that matches anywhere
+// (node_modules) opens nothing: inside a covered root it may be a program's own (npm itself).
 const struct
 {
     const char* path;
@@ -158,6 +160,7 @@ struct SmMarks
 {
     std::vector<SmGuideRuleInfo> rules; // the guide's, so the marks outlive it
     std::map<int, int> ruleOf;          // node id -> index into rules
+    std::set<int> anchored;             // the node ids that an anchored pattern marked
 };
 
 struct SmProtected
@@ -204,8 +207,8 @@ bool isMarked(const SmClearing& c, int id)
 }
 
 // Why id may not be marked, or "" when it may. Walking up from id: a folder inside a marked one
-// is already counted with it, a protected entry refuses, and a Safe guide mark opens its folder
-// even inside a protected root above it.
+// is already counted with it, a protected entry refuses, and an anchored Safe guide mark opens its
+// folder even inside a protected root above it.
 std::string refusal(const SmClearing& c, int id)
 {
     const SmTree& t = *c.tree;
@@ -221,7 +224,7 @@ std::string refusal(const SmClearing& c, int id)
             if (!open && (at == id || e.inside) && matches(e.pattern, path, n))
                 return sm_tree_full(t, id) + " is protected: " + e.reason;
         const SmGuideRuleInfo* rule = ruleAt(c, at);
-        if (rule != nullptr && rule->Verdict == SM_VERDICT_SAFE) open = true;
+        if (rule != nullptr && rule->Verdict == SM_VERDICT_SAFE && c.marks->anchored.count(at)) open = true;
     }
     // A scan started inside a protected root (C:\Windows\System32): the root's own ancestors.
     for (int n = (int)c.root.size() - 1; n > 0 && !open; n--)
@@ -276,7 +279,7 @@ SM_API int sm_guide_rules(const SmGuide* guide, SmGuideRuleInfo* out, int cap)
 SM_API SmMarks* sm_guide_annotate(const SmGuide* guide, const SmTree* tree)
 {
     if (guide == nullptr || tree == nullptr) { sm_fail(SM_E_INVALID_ARGUMENT, "sm_guide_annotate: no guide or tree"); return nullptr; }
-    auto* marks = new SmMarks{guide->rules, {}};
+    auto* marks = new SmMarks{guide->rules, {}, {}};
     std::vector<std::string> root = split(tree->root);
     std::vector<const std::string*> path;
     for (auto& part : root) path.push_back(&part);
@@ -293,7 +296,13 @@ SM_API SmMarks* sm_guide_annotate(const SmGuide* guide, const SmTree* tree)
         {
             if (guide->rules[r].Developer && !guide->developer) continue;
             for (auto& p : guide->patterns[r])
-                if ((p.anchored || dir) && matches(p, path, n)) { marks->ruleOf[id] = (int)r; found = true; break; }
+                if ((p.anchored || dir) && matches(p, path, n))
+                {
+                    marks->ruleOf[id] = (int)r;
+                    if (p.anchored) marks->anchored.insert(id);
+                    found = true;
+                    break;
+                }
         }
         if (found) continue;
         for (int i = 0; i < tree->childCount[id]; i++) todo.push_back({tree->childOrder[tree->childStart[id] + i], n + 1});

@@ -59,30 +59,45 @@ bool listDir(const std::string& path, std::vector<Entry>& out, std::string& erro
     if (dir.back() != '\\') dir += '\\';
     // Deep folders pass MAX_PATH; only the \\?\ form of a drive path opens them.
     if (dir.size() > 2 && dir[1] == ':') dir = "\\\\?\\" + dir;
-    WIN32_FIND_DATAW found;
-    HANDLE h = FindFirstFileExW(sm_wide(dir + "*").c_str(), FindExInfoBasic, &found, FindExSearchNameMatch,
-        nullptr, FIND_FIRST_EX_LARGE_FETCH);
+    // The folder's own handle lists every entry with its attributes and both sizes, without
+    // opening the entries.
+    HANDLE h = CreateFileW(sm_wide(dir).c_str(), FILE_LIST_DIRECTORY, FILE_SHARE_READ | FILE_SHARE_WRITE | FILE_SHARE_DELETE,
+        nullptr, OPEN_EXISTING, FILE_FLAG_BACKUP_SEMANTICS, nullptr);
     if (h == INVALID_HANDLE_VALUE) { error = sm_win_error(GetLastError()); return false; }
-    do
+    std::vector<LONGLONG> buffer(8192); // 64 KiB, 8-byte aligned, a batch of entries a call
+    while (GetFileInformationByHandleEx(h, FileIdBothDirectoryInfo, buffer.data(), (DWORD)(buffer.size() * sizeof(LONGLONG))))
     {
-        if (wcscmp(found.cFileName, L".") == 0 || wcscmp(found.cFileName, L"..") == 0) continue;
-        Entry e;
-        e.name = sm_utf8(found.cFileName);
-        DWORD attributes = found.dwFileAttributes;
-        bool link = attributes & FILE_ATTRIBUTE_REPARSE_POINT
-            && (found.dwReserved0 == IO_REPARSE_TAG_SYMLINK || found.dwReserved0 == IO_REPARSE_TAG_MOUNT_POINT);
-        e.flags = link ? SM_NODE_LINK : attributes & FILE_ATTRIBUTE_DIRECTORY ? SM_NODE_DIR : 0;
-        if (!(attributes & FILE_ATTRIBUTE_DIRECTORY))
+        for (char* at = (char*)buffer.data();;)
         {
-            e.logical = (int64_t)found.nFileSizeHigh << 32 | found.nFileSizeLow;
-            // The size on disk after compression and sparse ranges.
-            DWORD high = 0;
-            DWORD low = GetCompressedFileSizeW(sm_wide(dir + e.name).c_str(), &high);
-            e.allocated = low == INVALID_FILE_SIZE && GetLastError() != NO_ERROR ? e.logical : (int64_t)high << 32 | low;
+            auto* found = (FILE_ID_BOTH_DIR_INFO*)at;
+            std::wstring name(found->FileName, found->FileNameLength / sizeof(WCHAR));
+            if (name != L"." && name != L"..")
+            {
+                Entry e;
+                e.name = sm_utf8(name.c_str());
+                DWORD attributes = found->FileAttributes;
+                // For a reparse point, EaSize holds its tag.
+                bool link = attributes & FILE_ATTRIBUTE_REPARSE_POINT
+                    && (found->EaSize == IO_REPARSE_TAG_SYMLINK || found->EaSize == IO_REPARSE_TAG_MOUNT_POINT);
+                e.flags = link ? SM_NODE_LINK : attributes & FILE_ATTRIBUTE_DIRECTORY ? SM_NODE_DIR : 0;
+                // A file's size and its size on disk (clusters, after compression and sparse
+                // ranges); a link takes none.
+                if (e.flags == 0)
+                {
+                    e.logical = found->EndOfFile.QuadPart;
+                    e.allocated = found->AllocationSize.QuadPart;
+                }
+                out.push_back(std::move(e));
+            }
+            if (found->NextEntryOffset == 0) break;
+            at += found->NextEntryOffset;
         }
-        out.push_back(std::move(e));
-    } while (FindNextFileW(h, &found));
-    FindClose(h);
+    }
+    DWORD last = GetLastError();
+    CloseHandle(h);
+    // The listing ends with ERROR_NO_MORE_FILES; an empty one (a drive root has no "." or "..")
+    // may end at once with ERROR_FILE_NOT_FOUND.
+    if (last != ERROR_NO_MORE_FILES && last != ERROR_FILE_NOT_FOUND) { error = sm_win_error(last); return false; }
     return true;
 }
 #else

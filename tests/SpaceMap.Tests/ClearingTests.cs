@@ -8,14 +8,14 @@ namespace SpaceMap.Tests;
 public unsafe class ClearingTests
 {
     // Scans the test's home as the program does (the guide and the protected set read the home).
-    static Outcome Survey(TempDir home, bool developer)
+    static Outcome Survey(TempDir home, bool developer, string root = "")
     {
         Runtime.Start();
         home.Home();
         using var surveys = new TempDir();
         var session = new ScanSession();
         Assert.True(session.Open(surveys.Path));
-        var phase = new Pump().Scan(session, home.Path, new AppSettings { IncludeDeveloperFolders = developer });
+        var phase = new Pump().Scan(session, root.Length > 0 ? root : home.Path, new AppSettings { IncludeDeveloperFolders = developer });
         var outcome = session.TakeOutcome();
         session.Close();
         Assert.Equal(Phase.Done, phase);
@@ -91,6 +91,22 @@ public unsafe class ClearingTests
         Assert.Equal(o.BytesOf(temp) + o.BytesOf(videos), Native.ClearingMarkedBytes(c));
         Assert.Equal(0, Native.ClearingUnmark(c, temp));
         Assert.Equal(Sm.ENotFound, Native.ClearingUnmark(c, temp));
+
+        // A disk "C:/" as a folder of the test's: a Safe rule written from */ opens its folder inside
+        // a protected root, a folder name that matches anywhere does not (npm itself stays).
+        home.Make("C:/Windows/Temp/setup.tmp", 4096);
+        home.Make("C:/Program Files/nodejs/node_modules/npm/index.js", 4096);
+        var cwd = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(home.Path);
+        try
+        {
+            using var disk = Survey(home, developer: true, "C:/");
+            Assert.Equal(new[] { "Program Files/nodejs/node_modules node-modules", "Windows/Temp temp" }, GuideMarks(disk));
+            Assert.Equal(1, Native.ClearingTarget(disk.Clearing, IdOf(disk, "Windows/Temp")));
+            Assert.Equal(Sm.EState, Native.ClearingMark(disk.Clearing, IdOf(disk, "Program Files/nodejs/node_modules")));
+            Assert.Contains("is protected: installed programs live there", NativeStrings.LastError());
+        }
+        finally { Directory.SetCurrentDirectory(cwd); }
     }
 
     [Fact]
