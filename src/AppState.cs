@@ -25,7 +25,7 @@ internal static class AppState
     public static string SettingsPath { get; set; } = "";
     public static string SurveysDir { get; set; } = "";
     public static string LogPath { get; set; } = "";
-    public static List<AutomationCommand>? Script { get; set; }
+    public static List<AutomationCommand> Script { get; set; } = new();
 
     public static void SaveSettings()
     {

@@ -376,6 +376,9 @@ public sealed partial class MainWindow : Window
         // Returns to the map only if there is a result to show; otherwise it goes to the start
         // page.
         ShowPage(showingMain && MainView.Outcome != null);
+        // A scan that ended behind the settings (or behind the welcome over them) could not ask
+        // for its baseline: the map page asks now that it is shown again.
+        if (showingMain) MainView.AskBaseline();
     }
 
     internal void OnSettingsChanged()
@@ -623,7 +626,7 @@ public sealed partial class MainWindow : Window
                 await Task.Delay(Math.Max(1, cli.AfterMs));
                 screenshotPending = false;
                 await Capture(cli.Screenshot);
-                if (cli.Quit && AppState.Script.Count == 0) Close();
+                if (cli.Quit && !scriptRunning) Close();
             });
         }
         // With --scan the script starts here, after the first scan is ready; without --scan Start

@@ -188,10 +188,6 @@ public sealed unsafe partial class MapHost : UserControl
             Focus(FocusState.Pointer);
         }
         int clicks = kind is Sm.PointerDown or Sm.PointerUp ? pressClicks : 0;
-        if (kind == Sm.PointerUp)
-        {
-            ReleasePointerCapture(e.Pointer);
-        }
         Send(new SmPointerEvent
         {
             Kind = kind,
@@ -204,6 +200,12 @@ public sealed unsafe partial class MapHost : UserControl
             PointerType = (int)e.Pointer.PointerDeviceType,
             Clicks = clicks,
         });
+        // Released only after the Up is sent: the release raises PointerCaptureLost at once, and
+        // the Cancel it sends would drop the press before the view saw the Up.
+        if (kind == Sm.PointerUp)
+        {
+            ReleasePointerCapture(e.Pointer);
+        }
         e.Handled = true;
     }
 

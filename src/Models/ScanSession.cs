@@ -213,7 +213,7 @@ internal sealed class ScanSession
                 {
                     StayOnDevice = settings.StayOnDevice ? 1 : 0,
                     UseDefaultExclusions = 1,
-                    CountHardLinksOnce = 1,
+                    CountHardLinksOnce = settings.CountHardLinksOnce ? 1 : 0,
                     MaxDepth = -1,
                     ProgressIntervalMs = 100,
                     ExcludePaths = skips.Count == 0 ? null : exclude,

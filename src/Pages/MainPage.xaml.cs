@@ -59,13 +59,14 @@ public sealed partial class MainPage : UserControl
         ListRows.SelectionChanged += (_, _) =>
             Select(ListRows.SelectedItem is FrameworkElement { Tag: int id } ? id : -1);
         ListRows.DoubleTapped += (_, _) => ZoomToNode(selected);
-        ListRows.KeyDown += (_, e) =>
+        // Handled ones too: the ListView marks Enter handled before its KeyDown handlers run.
+        ListRows.AddHandler(KeyDownEvent, new KeyEventHandler((_, e) =>
         {
             if (e.Key == VirtualKey.Enter) ZoomToNode(selected);
             else if (e.Key == VirtualKey.Back) ZoomOut();
             else return;
             e.Handled = true;
-        };
+        }), true);
         // Ctrl+D, which the welcome promises; like MainWindow's keys, never behind the welcome.
         var toggle3D = new KeyboardAccelerator { Key = VirtualKey.D, Modifiers = VirtualKeyModifiers.Control };
         toggle3D.Invoked += (_, e) =>
@@ -400,7 +401,8 @@ public sealed partial class MainPage : UserControl
     internal void SetListSort(int column, int dir)
     {
         sortColumn = Math.Clamp(column, 0, Heads.Length - 1);
-        sortDir = Math.Clamp(dir, 0, 2);
+        // No direction (a script's list-sort without one) takes a first header click's: ascending.
+        sortDir = dir == 0 ? 1 : Math.Clamp(dir, 0, 2);
         for (int i = 0; i < heads.Length; i++)
             heads[i].Content = Heads[i] + (i != sortColumn || sortDir == 0 ? "" : sortDir == 1 ? " ▲" : " ▼");
         RebuildList();
@@ -485,11 +487,12 @@ public sealed partial class MainPage : UserControl
         {
             var next = ((at + i) % 3) switch
             {
-                0 => FocusManager.FindFirstFocusableElement(RibbonHost) as UIElement,
+                0 => FocusManager.FindFirstFocusableElement(RibbonHost),
                 1 => Mode == ViewMode.List ? ListRows : Map,
-                _ => FocusManager.FindFirstFocusableElement(SidePanel) as UIElement,
+                _ => FocusManager.FindFirstFocusableElement(SidePanel),
             };
-            if (next != null && next.Focus(FocusState.Keyboard)) return;
+            // The headline's first link is a Hyperlink, a text element with a Focus of its own.
+            if (next is UIElement e ? e.Focus(FocusState.Keyboard) : next is Hyperlink h && h.Focus(FocusState.Keyboard)) return;
         }
     }
 

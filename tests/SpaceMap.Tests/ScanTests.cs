@@ -55,6 +55,11 @@ public class ScanTests
         Assert.Equal(new[] { a, IdOf(o, "c.bin"), IdOf(o, "empty") },
             Enumerable.Range(o.Arrays.ChildStart[0], o.Arrays.ChildCount[0]).Select(i => o.Arrays.ChildOrder[i]));
         Assert.Equal("", o.PathOf(o.Arrays.Length));
+
+        // With "Count hard links once" off, the second name counts too.
+        using var all = ScanDone(session, dir.Path, new AppSettings { SizeMode = "logical", CountHardLinksOnce = false });
+        Assert.Equal(5000, all.BytesOf(0));
+        Assert.Equal(0, FlagsOf(all, IdOf(all, "a/b/c.bin")));
     }
 
     [Fact]
