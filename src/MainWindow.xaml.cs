@@ -624,8 +624,10 @@ public sealed partial class MainWindow : Window
             DispatcherQueue.TryEnqueue(async () =>
             {
                 await Task.Delay(Math.Max(1, cli.AfterMs));
-                screenshotPending = false;
                 await Capture(cli.Screenshot);
+                // Cleared only once the file is written, so a script that ends mid-capture
+                // leaves the close to this callback.
+                screenshotPending = false;
                 if (cli.Quit && !scriptRunning) Close();
             });
         }

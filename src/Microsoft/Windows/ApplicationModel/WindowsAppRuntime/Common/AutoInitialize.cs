@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using Windows.ApplicationModel;
 using Windows.Foundation;
 
@@ -40,8 +41,8 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
             // the environment can tell the value was not set for it.
             Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID", Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
             // Both variables must be set before this call, since loading may resolve dependencies
-            // from the framework package.
-            NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
+            // from the framework package. A failed load is thrown here, at start-up, with its HRESULT.
+            Marshal.ThrowExceptionForHR(NativeMethods.WindowsAppRuntime_EnsureIsLoaded());
         }
     }
 }
