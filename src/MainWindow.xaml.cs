@@ -625,7 +625,7 @@ public sealed partial class MainWindow : Window
             {
                 await Task.Delay(Math.Max(1, cli.AfterMs));
                 await Capture(cli.Screenshot);
-                // Cleared only once the file is written, so a script that ends mid-capture
+                // Cleared only once the capture has run, so a script that ends mid-capture
                 // leaves the close to this callback.
                 screenshotPending = false;
                 if (cli.Quit && !scriptRunning) Close();
