@@ -174,7 +174,7 @@ public sealed partial class WelcomeDialog : UserControl
             return;
         // If Next can't take focus yet, it retries once on Loaded (the handler removes itself) and
         // once later on the dispatcher, unless the card has closed by then.
-        NextButton.Loaded += Focus;
+        NextButton.Loaded += FocusNextOnLoaded;
         DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
         {
             if (IsOpen)
@@ -182,9 +182,9 @@ public sealed partial class WelcomeDialog : UserControl
         });
     }
 
-    void Focus(object s, RoutedEventArgs e)
+    void FocusNextOnLoaded(object s, RoutedEventArgs e)
     {
-        NextButton.Loaded -= Focus;
+        NextButton.Loaded -= FocusNextOnLoaded;
         NextButton.Focus(FocusState.Programmatic);
     }
 

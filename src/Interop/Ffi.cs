@@ -420,7 +420,7 @@ internal struct SmHeadline
 /// </summary>
 internal enum SmScanState
 {
-    Idle = Sm.ScanRunning,
+    Running = Sm.ScanRunning,
     Done = Sm.ScanDone,
     Cancelled = Sm.ScanCancelled,
     Error = Sm.ScanFailed,

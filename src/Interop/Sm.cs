@@ -35,14 +35,14 @@ internal static class Sm
     // SmLogLevel.
     public const int LogDebug = 0, LogInfo = 1, LogWarn = 2, LogError = 3;
 
-    // SmInitOptions.gfx_flags.
+    // SmInitOptions.GfxFlags.
     public const uint GfxWarp = 0x1;
     public const uint GfxDebug = 0x2;
     public const uint GfxNone = 0x4;
 
-    // SmRenderOptions.units.
+    // SmViewOptions.Units.
     public const int UnitsGb = 0, UnitsGib = 1;
-    // SmRenderOptions.size_basis.
+    // SmViewOptions.Mode: the size basis.
     public const int SizeAllocated = 0, SizeLogical = 1;
     /// <summary>
     /// A size change under 50,000,000 bytes counts as no change.
@@ -54,20 +54,20 @@ internal static class Sm
                       NodeHardLinkDup = 0x08, NodeExcluded = 0x10,
                       NodeDuplicateDir = 0x20, NodePartial = 0x40;
 
-    // SmScanStatus.state.
+    // SmScanProgress.State.
     public const int ScanRunning = 0, ScanDone = 1, ScanCancelled = 2, ScanFailed = 3;
 
-    // SmRoot.kind.
+    // SmVolume.Kind.
     public const int VolumeInternal = 0, VolumeExternal = 1,
                      VolumeRemovable = 2, VolumeNetwork = 3;
 
     // SmRuleVerdict.
     public const int VerdictSafe = 0, VerdictReview = 1, VerdictKeep = 2;
 
-    // SmRenderSurface.kind.
+    // SmViewDesc.SurfaceKind.
     public const int SurfaceHeadless = 0, SurfaceHwnd = 1, SurfaceSwapChainPanel = 2;
 
-    // SmRenderOptions view choices; -1 animate/replay = keep default.
+    // SmViewOptions.Kind; -1 animate/replay = keep default.
     public const int ViewBlocks = 0, ViewRings = 1, ViewLayers = 2, ViewRelief = 3;
     /// <summary>
     /// -1 leaves the core's own default in place rather than turning animation or replay off.
@@ -78,7 +78,7 @@ internal static class Sm
     public const int PointerMove = 0, PointerDown = 1, PointerUp = 2,
                      PointerLeave = 3, PointerWheel = 4, PointerCancel = 5;
 
-    // SmPointerEvent.modifiers.
+    // SmPointerEvent.Modifiers.
     public const uint ModShift = 0x1;
     /// <summary>
     /// Modifier values are bit flags and may be OR-ed together, e.g. Shift+Ctrl = 0x3.
@@ -97,10 +97,10 @@ internal static class Sm
     // Relief view: drag distance per degree of spin.
     public const float ReliefDragDipsPerDegree = 2.0f;
 
-    // SmBand4.target.
+    // SmTarget.Kind.
     public const int TargetNone = 0, TargetNode = 1, TargetOther = 2, TargetFree = 3;
 
-    // SmEvent.type.
+    // SmViewEvent.Kind.
     public const int EventHoverChanged = 1;
     /// <summary>
     /// Event types start at 1, so 0 is not a valid event.
@@ -115,7 +115,7 @@ internal static class Sm
     /// Upper bound on the number of headline parts the core fills in.
     /// </summary>
     public const int HeadlineMaxParts = 4;
-    // SmClearResult.outcome.
+    // SmClearResult.Outcome.
     public const int ClearTrashed = 0, ClearDeleted = 1, ClearFailed = 2;
 
     // Sort keys (the visible sortable columns).

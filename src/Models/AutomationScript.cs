@@ -98,10 +98,8 @@ public static class AutomationScript
 
     public static List<AutomationCommand>? Parse(string script, out string error)
     {
-        var core = "";
-        var commands = ParseCore(script, ref core);
-        error = core;
-        return commands;
+        error = "";
+        return ParseCore(script, ref error);
     }
 
     private static List<AutomationCommand>? ParseCore(string script, ref string error)
@@ -187,14 +185,14 @@ public static class AutomationScript
                     break;
                 case CommandKind.WaitScan:
                     // Optional timeout only, ten minutes when not given.
-                    var wsMs = 600000;
-                    // TryInt writes 0 to wsMs when it fails, but then the command is rejected
+                    var timeoutMs = 600000;
+                    // TryInt writes 0 to timeoutMs when it fails, but then the command is rejected
                     // anyway, so the ten-minute default only survives when no argument is given.
-                    if (args.Length > 1 || (args.Length == 1 && !TryInt(args[0], out wsMs)))
+                    if (args.Length > 1 || (args.Length == 1 && !TryInt(args[0], out timeoutMs)))
                     {
                         Fail("wait-scan takes an optional timeout in ms"); error = message; return null;
                     }
-                    c = new AutomationCommand { Kind = kind, Line = lineNo, Number = wsMs };
+                    c = new AutomationCommand { Kind = kind, Line = lineNo, Number = timeoutMs };
                     break;
                 case CommandKind.Compare:
                     if (args.Length != 1 || !TryInt(args[0], out var which))
@@ -247,12 +245,12 @@ public static class AutomationScript
                     c = new AutomationCommand { Kind = kind, Line = lineNo, Text = rest };
                     break;
                 case CommandKind.Welcome:
-                    var wat = args.Length == 1 ? Array.IndexOf(WelcomeActions, args[0]) : -1;
-                    if (wat < 0)
+                    var welcomeAction = args.Length == 1 ? Array.IndexOf(WelcomeActions, args[0]) : -1;
+                    if (welcomeAction < 0)
                     {
                         Fail("welcome needs next, back or close"); error = message; return null;
                     }
-                    c = new AutomationCommand { Kind = kind, Line = lineNo, Text = args[0], Number = wat };
+                    c = new AutomationCommand { Kind = kind, Line = lineNo, Text = args[0], Number = welcomeAction };
                     break;
                 case CommandKind.Resize:
                     if (args.Length != 2 || !TryInt(args[0], out var cw) || !TryInt(args[1], out var ch) || cw < 1 || ch < 1)
@@ -262,17 +260,17 @@ public static class AutomationScript
                     c = new AutomationCommand { Kind = kind, Line = lineNo, X = cw, Y = ch };
                     break;
                 case CommandKind.Ribbon:
-                    var rnTab  = args.Length >= 1 ? args[0] : "";
-                    var rnAt = rnTab == "tab" && args.Length == 2 ? Array.IndexOf(RibbonTabs, args[1]) : -1;
+                    var action = args.Length >= 1 ? args[0] : "";
+                    var tabIndex = action == "tab" && args.Length == 2 ? Array.IndexOf(RibbonTabs, args[1]) : -1;
                     // Apart from "tab", the word must be found in RibbonActions at an index above
                     // 0, so "collapse", "expand", "keytips" and "gallery" are accepted. Number is
                     // the tab index, or -1 for the other actions.
-                    if (!(rnTab == "tab" ? rnAt >= 0 : (args.Length == 1 && Array.IndexOf(RibbonActions, rnTab) > 0)))
+                    if (!(action == "tab" ? tabIndex >= 0 : (args.Length == 1 && Array.IndexOf(RibbonActions, action) > 0)))
                     {
                         Fail("ribbon needs tab home|view|changes|clean, collapse, expand, keytips or gallery");
                         error = message; return null;
                     }
-                    c = new AutomationCommand { Kind = kind, Line = lineNo, Text = rnTab, Number = rnAt };
+                    c = new AutomationCommand { Kind = kind, Line = lineNo, Text = action, Number = tabIndex };
                     break;
                 case CommandKind.View:
                 case CommandKind.Settings:
@@ -325,7 +323,7 @@ public static class AutomationScript
                     var id = rest;
                     if (id.Length >= 2 && id[0] is '"' && id[id.Length - 1] is '"')
                     {
-                        id = id.Substring(1, id.Length - 1 - 1);
+                        id = id.Substring(1, id.Length - 2);
                     }
                     c = new AutomationCommand { Kind = kind, Line = lineNo, Text = id };
                     break;
@@ -345,7 +343,7 @@ public static class AutomationScript
 
     private static string Unquote(string t) =>
         t.Length >= 2 && t[0] is '"' && t[t.Length - 1] is '"'
-            ? t.Substring(1, t.Length - 1 - 1)
+            ? t.Substring(1, t.Length - 2)
             : t;
 
     private static bool TryFloat(string s, out float v) =>

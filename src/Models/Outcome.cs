@@ -101,8 +101,8 @@ namespace SpaceMap.Models
         public unsafe (nint oldDiff, nint oldBefore)? CompareWith(int index)
         {
             if (index < 0 || index >= Earlier.Count) return null;
-            var fin = Earlier[index];
-            string file = NativeStrings.Fixed(fin.File, 1024);
+            var entry = Earlier[index];
+            string file = NativeStrings.Fixed(entry.File, 1024);
             // The loaded survey is owned here until installed as Before, so the failure path below
             // frees it.
             var b = Native.SurveyLoad(file);

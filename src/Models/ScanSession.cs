@@ -341,13 +341,13 @@ internal sealed class ScanSession
         // until that copy ends.
         if (snapshotTask != null) return null;
         SmScanProgress progress;
-        var ok = Native.ScanPoll(scan, &progress);
-        if (ok != 0) return null;
+        var rc = Native.ScanPoll(scan, &progress);
+        if (rc != 0) return null;
         Progress = progress;
         sample = SampleOf(scan, in progress);
         switch ((SmScanState)progress.State)
         {
-            case SmScanState.Idle: return null;
+            case SmScanState.Running: return null;
             case SmScanState.Error:
                 Error = NativeStrings.Call((buf, len) => Native.ScanError(scan, (byte*)buf, len));
                 Native.ScanFree(scan); scan = 0;

@@ -250,17 +250,17 @@ public sealed partial class StartPage : Microsoft.UI.Xaml.Controls.UserControl
 
   UIElement ChooseFolderCard()
   {
-    var grid2 = new Grid { ColumnSpacing = 16 };
-    grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-    grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+    var grid = new Grid { ColumnSpacing = 16 };
+    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
     var icon = new FontIcon { Glyph = "\uE8B7", FontSize = 32, VerticalAlignment = VerticalAlignment.Top };
     Microsoft.UI.Xaml.Automation.AutomationProperties.SetAccessibilityView(icon, Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
-    grid2.Children.Add(icon);
+    grid.Children.Add(icon);
 
     var stack = new StackPanel { Spacing = 4 };
     Grid.SetColumn(stack, 1);
-    grid2.Children.Add(stack);
+    grid.Children.Add(stack);
 
     stack.Children.Add(Text("A folder", "BodyLargeTextBlockStyle"));
     stack.Children.Add(Text("Or drop one on this window", "CaptionTextBlockStyle", true));
@@ -274,7 +274,7 @@ public sealed partial class StartPage : Microsoft.UI.Xaml.Controls.UserControl
     button.Click += (_, _) => Host?.ChooseFolder();
     stack.Children.Add(button);
 
-    return CardFrame(grid2);
+    return CardFrame(grid);
   }
 
   /// <summary>
