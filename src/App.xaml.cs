@@ -36,12 +36,7 @@ public partial class App : Application
         {
             // 0x10 is the error icon for a bad command line, 0x40 the information icon for help;
             // exit code 2 marks bad usage, 0 a help request.
-            Win32.MessageBox(0, (cmd == null ? err + "\n\n" : "")
-                + "SpaceMap.exe [--scan <path>] [--screenshot <png>] [--after-ms <N>] [--quit]\n"
-                + "             [--screenshot-during-scan <png> [--at-ms <N>]] [--no-live-map]\n"
-                + "             [--automation <script>] [--log <file>] [--size <W>x<H>] [--scale <percent>]\n"
-                + "             [--theme night|contrast|system] [--topmost] [--warp] [--debug-gfx] [--crash-test]\n"
-                + "             [--verbose] [--welcome]\n", "SpaceMap", cmd == null ? 0x10u : 0x40u);
+            Win32.MessageBox(0, (cmd == null ? err + "\n\n" : "") + CommandLine.Usage, "SpaceMap", cmd == null ? 0x10u : 0x40u);
             Environment.Exit(cmd == null ? 2 : 0);
             return;
         }
@@ -64,10 +59,10 @@ public partial class App : Application
             {
                 var io = new SmInitOptions
                 {
-                    AbiVersion = 1u,
-                    LogLevel = cmd.Verbose ? 0 : 1,
+                    AbiVersion = Sm.AbiVersion,
+                    LogLevel = cmd.Verbose ? Sm.LogDebug : Sm.LogInfo,
                     LogFile = logFile,
-                    GfxFlags = (cmd.Warp ? 1u : 0u) | (cmd.DebugGfx ? 2u : 0u),   // sm_gfx_flags: 1 = WARP, 2 = debug device
+                    GfxFlags = (cmd.Warp ? Sm.GfxWarp : 0u) | (cmd.DebugGfx ? Sm.GfxDebug : 0u),
                 };
                 // A nonzero result means the runtime is unusable, so the app exits with code 1
                 // before any window is created.

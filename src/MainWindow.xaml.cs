@@ -716,24 +716,24 @@ public sealed partial class MainWindow : Window
         switch (cmd.Kind)
         {
             case CommandKind.Hover:
-                host.InjectPointer(0, cmd.X, cmd.Y);
+                host.InjectPointer(Sm.PointerMove, cmd.X, cmd.Y);
                 break;
             case CommandKind.Click:
-                host.InjectPointer(1, cmd.X, cmd.Y, 0, 1);
-                host.InjectPointer(2, cmd.X, cmd.Y, 0, 1);
+                host.InjectPointer(Sm.PointerDown, cmd.X, cmd.Y, 0, 1);
+                host.InjectPointer(Sm.PointerUp, cmd.X, cmd.Y, 0, 1);
                 break;
             case CommandKind.DblClick:
-                host.InjectPointer(1, cmd.X, cmd.Y, 0, 1);
-                host.InjectPointer(2, cmd.X, cmd.Y, 0, 1);
-                host.InjectPointer(1, cmd.X, cmd.Y, 0, 2);
-                host.InjectPointer(2, cmd.X, cmd.Y, 0, 2);
+                host.InjectPointer(Sm.PointerDown, cmd.X, cmd.Y, 0, 1);
+                host.InjectPointer(Sm.PointerUp, cmd.X, cmd.Y, 0, 1);
+                host.InjectPointer(Sm.PointerDown, cmd.X, cmd.Y, 0, 2);
+                host.InjectPointer(Sm.PointerUp, cmd.X, cmd.Y, 0, 2);
                 break;
             case CommandKind.RClick:
-                host.InjectPointer(1, cmd.X, cmd.Y, 1, 1);
-                host.InjectPointer(2, cmd.X, cmd.Y, 1, 1);
+                host.InjectPointer(Sm.PointerDown, cmd.X, cmd.Y, 1, 1);
+                host.InjectPointer(Sm.PointerUp, cmd.X, cmd.Y, 1, 1);
                 break;
             case CommandKind.Leave:
-                host.InjectPointer(3, 0, 0);
+                host.InjectPointer(Sm.PointerLeave, 0, 0);
                 break;
             case CommandKind.HoverTile:
             case CommandKind.ClickTile:
@@ -743,20 +743,20 @@ public sealed partial class MainWindow : Window
                     Log.Error($"automation line {cmd.Line}: no tile for \"{cmd.Text}\"");
                     break;
                 }
-                host.InjectPointer(0, tx, ty);
+                host.InjectPointer(Sm.PointerMove, tx, ty);
                 Log.Info($"automation: {cmd.Text} at {tx:0},{ty:0} hovers node {MainView.HoveredNode()}");
                 if (cmd.Kind == CommandKind.ClickTile)
                 {
-                    host.InjectPointer(1, tx, ty, 0, 1);
-                    host.InjectPointer(2, tx, ty, 0, 1);
+                    host.InjectPointer(Sm.PointerDown, tx, ty, 0, 1);
+                    host.InjectPointer(Sm.PointerUp, tx, ty, 0, 1);
                 }
                 break;
             }
             case CommandKind.Key:
             {
                 int vk = AutomationScript.KeyCode(cmd.Text);
-                // The key code -5 stands for a rescan of the current root, not a key press.
-                if (vk == -5) Rescan();
+                // KeyF5 stands for a rescan of the current root, not a key press.
+                if (vk == AutomationScript.KeyF5) Rescan();
                 else host.InjectKey(vk, cmd.Modifiers);
                 break;
             }
@@ -848,12 +848,12 @@ public sealed partial class MainWindow : Window
                 float cxd = (float)(host.WidthDip / 2), cyd = (float)(host.HeightDip / 2);
                 // The drag runs from the centre across twice the given degree value in DIPs.
                 float endX = cxd + cmd.X * 2;
-                host.InjectPointer(1, cxd, cyd, 0, 1);
+                host.InjectPointer(Sm.PointerDown, cxd, cyd, 0, 1);
                 // The first move goes 6 DIPs in the direction of the drag, so the map treats the
                 // gesture as a drag rather than a click.
-                host.InjectPointer(0, cxd + (cmd.X >= 0 ? 6f : -6f), cyd, 0, 0);
-                host.InjectPointer(0, endX, cyd, 0, 0);
-                host.InjectPointer(2, endX, cyd, 0, 1);
+                host.InjectPointer(Sm.PointerMove, cxd + (cmd.X >= 0 ? 6f : -6f), cyd, 0, 0);
+                host.InjectPointer(Sm.PointerMove, endX, cyd, 0, 0);
+                host.InjectPointer(Sm.PointerUp, endX, cyd, 0, 1);
                 Log.Info("automation: rotate " +
                     cmd.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + " degrees");
                 break;

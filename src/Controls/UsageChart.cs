@@ -92,7 +92,7 @@ public sealed partial class UsageChart : UserControl
         long delta = final.Used - points[0].Used;
         // Changes under 50,000,000 bytes in either direction count as flat and get the soft ink;
         // the sign of the change picks the grew or shrank colour.
-        var stroke = Math.Abs(delta) < 50_000_000 ? Token(t.InkSoft)
+        var stroke = Math.Abs(delta) < Sm.NoChangeBelow ? Token(t.InkSoft)
             : delta > 0 ? Token(t.GrewText) : Token(MapThemes.ShrankText(t));
         if (points.Count >= 2)
         {

@@ -1,6 +1,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
+using SpaceMap.Models;
 
 namespace SpaceMap.Controls;
 
@@ -30,7 +31,7 @@ internal sealed class WelcomeSurfacePeer(WelcomeSurface owner) : FrameworkElemen
     /// </summary>
     protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Window;
     protected override string GetClassNameCore() => "WelcomeDialog";
-    protected override string GetNameCore() => "Welcome to SpaceMap";
+    protected override string GetNameCore() => Welcome.DialogName;
     protected override bool IsControlElementCore() => true;
     protected override bool IsContentElementCore() => true;
     protected override bool IsDialogCore() => true;

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using SpaceMap.Interop;
 
 namespace SpaceMap.Models;
 
@@ -250,9 +251,9 @@ public sealed class AppSettings
     /// </summary>
     public static int CompareWithCode(string compareWith) => compareWith switch
     {
-        "oneWeekAgo" => 1,
-        "askEachTime" => 2,
-        _ => 0
+        "oneWeekAgo" => Sm.CompareOneWeekAgo,
+        "askEachTime" => Sm.CompareAskEachTime,
+        _ => Sm.ComparePrevious
     };
 
     /// <summary>How long a saved survey is kept; -1 is forever.</summary>

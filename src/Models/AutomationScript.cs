@@ -1,4 +1,5 @@
 using System.Globalization;
+using SpaceMap.Interop;
 
 namespace SpaceMap.Models;
 
@@ -75,21 +76,21 @@ public static class AutomationScript
 
     private static readonly Dictionary<string, int> Keys = new()
     {
-        ["escape"] = 7,
-        ["esc"] = 7,
-        ["enter"] = 5,
-        ["space"] = 6,
-        ["left"] = 1,
-        ["right"] = 2,
-        ["up"] = 3,
-        ["down"] = 4,
-        ["backspace"] = 8,
-        ["home"] = 9,
-        ["end"] = 10,
-        ["plus"] = 12,
-        ["minus"] = 13,
-        ["tab"] = 11,
-        ["apps"] = 14,    // the context-menu key
+        ["escape"] = Sm.KeyEscape,
+        ["esc"] = Sm.KeyEscape,
+        ["enter"] = Sm.KeyEnter,
+        ["space"] = Sm.KeySpace,
+        ["left"] = Sm.KeyLeft,
+        ["right"] = Sm.KeyRight,
+        ["up"] = Sm.KeyUp,
+        ["down"] = Sm.KeyDown,
+        ["backspace"] = Sm.KeyBackspace,
+        ["home"] = Sm.KeyHome,
+        ["end"] = Sm.KeyEnd,
+        ["plus"] = Sm.KeyPlus,
+        ["minus"] = Sm.KeyMinus,
+        ["tab"] = Sm.KeyTab,
+        ["apps"] = Sm.KeyContextMenu,
         ["f5"] = KeyF5
     };
 
@@ -166,9 +167,9 @@ public static class AutomationScript
                         {
                             // Modifier bits are shift 1, ctrl 2 and alt 4, so "key tab ctrl shift"
                             // gives 3. Repeating a modifier changes nothing.
-                            case "ctrl": mods |= 2; break;
-                            case "shift": mods |= 1; break;
-                            case "alt": mods |= 4; break;
+                            case "ctrl": mods |= Sm.ModCtrl; break;
+                            case "shift": mods |= Sm.ModShift; break;
+                            case "alt": mods |= Sm.ModAlt; break;
                             default: Fail("unknown modifier \"" + args[a] + "\""); error = message; return null;
                         }
                     }

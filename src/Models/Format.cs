@@ -86,9 +86,9 @@ namespace SpaceMap.Models
             {
                 new("since " + ShortDate(h.SinceUnixMs) + "."),
             };
-            // Counts outside 0..4 are clamped, so a negative count gives the bare "since" sentence
-            // and more than four name only four.
-            int n = Math.Clamp(h.Count, 0, 4);
+            // Counts outside 0..Sm.HeadlineMaxParts are clamped, so a negative count gives the bare
+            // "since" sentence and more than four name only four.
+            int n = Math.Clamp(h.Count, 0, Sm.HeadlineMaxParts);
             if (n == 0) return parts;
             parts.Add(new(" Most of it is "));
             for (int i = 0; i < n; i++)

@@ -12,13 +12,13 @@ namespace SpaceMap.Models
         /// <summary>True once the native context exists; until then the writes go nowhere.</summary>
         public static bool Ready { get; set; }
 
-        public static void Info(string message) => Write(1, message);
+        public static void Info(string message) => Write(Sm.LogInfo, message);
 
-        public static void Warn(string message) => Write(2, message);
+        public static void Warn(string message) => Write(Sm.LogWarn, message);
 
-        public static void Error(string message) => Write(3, message);
+        public static void Error(string message) => Write(Sm.LogError, message);
 
-        public static void Debug(string message) => Write(0, message);
+        public static void Debug(string message) => Write(Sm.LogDebug, message);
 
         static void Write(int level, string message)
         {

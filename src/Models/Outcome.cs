@@ -53,13 +53,13 @@ namespace SpaceMap.Models
 
         public unsafe long BytesOf(int id)
         {
-            // Out-of-range ids read as 0 bytes; Mode 1 selects logical size, any other mode
-            // allocated size.
+            // Out-of-range ids read as 0 bytes; Sm.SizeLogical selects logical size, any other
+            // mode allocated size.
             if (id < 0 || id >= Arrays.Length) return 0;
-            return Mode == 1 ? Arrays.Logical[id] : Arrays.Allocated[id];
+            return Mode == Sm.SizeLogical ? Arrays.Logical[id] : Arrays.Allocated[id];
         }
 
-        public unsafe bool IsDir(int id) => id >= 0 && id < Arrays.Length && (Arrays.Flags[id] & 1) != 0;
+        public unsafe bool IsDir(int id) => id >= 0 && id < Arrays.Length && (Arrays.Flags[id] & Sm.NodeDir) != 0;
 
         /// <summary>
         /// Id 0 is the root and has no parent, so it returns -1 like an invalid id.
@@ -113,7 +113,7 @@ namespace SpaceMap.Models
             }
             // The current fields change only after both load and compare succeed, so a failure
             // leaves the old comparison intact.
-            var d = Native.DiffCompare(b, Survey, 150_000_000L, Mode);
+            var d = Native.DiffCompare(b, Survey, ScanSession.UnchangedBelow, Mode);
             if (d == 0)
             {
                 Log.Error("cannot compare surveys: " + NativeStrings.LastError());
@@ -148,10 +148,10 @@ namespace SpaceMap.Models
             }
             // No record qualifies: the first survey, or on the 7-day path the first
             // one at least seven days old, else the last.
-            if (idx == -11)
+            if (idx == Sm.EUnimplemented)
             {
                 idx = 0;
-                if (compareWith == 1) // the 7-day path
+                if (compareWith == Sm.CompareOneWeekAgo)
                 {
                     idx = Earlier.Count - 1;
                     for (int i = 0; i < Earlier.Count; i++)

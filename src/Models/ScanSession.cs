@@ -48,8 +48,8 @@ internal sealed class ScanSession
     public long ScanUsed { get; private set; } = -1;
     public bool Busy => Phase is Phase.Scanning or Phase.Finishing;
 
-    public static int UnitsOf(AppSettings s) => s.Units == "gib" ? 1 : 0;
-    public static int ModeOf(AppSettings s) => s.SizeMode == "logical" ? 1 : 0;
+    public static int UnitsOf(AppSettings s) => s.Units == "gib" ? Sm.UnitsGib : Sm.UnitsGb;
+    public static int ModeOf(AppSettings s) => s.SizeMode == "logical" ? Sm.SizeLogical : Sm.SizeAllocated;
 
     public bool Open(string surveysDir)
     {
@@ -74,19 +74,19 @@ internal sealed class ScanSession
     public unsafe bool StoreStats(out long count, out long bytes)
     {
         long c = 0, b = 0;
-        // The store call only runs while a store is open. Otherwise rc keeps -7 and the method
-        // returns false.
-        int rc = -7;
+        // The store call only runs while a store is open. Otherwise rc keeps Sm.EState and the
+        // method returns false.
+        int rc = Sm.EState;
         lock (storeLock) { if (store != 0) rc = Native.StoreStats(store, &c, &b); }
         count = c; bytes = b;
-        // A -11 result is not logged, although it still returns false.
-        if (rc != 0 && rc != -11) Log.Error($"sm_store_stats failed: {NativeStrings.LastError()}");
+        // An Sm.EUnimplemented result is not logged, although it still returns false.
+        if (rc != 0 && rc != Sm.EUnimplemented) Log.Error($"sm_store_stats failed: {NativeStrings.LastError()}");
         return rc == 0;
     }
 
     public unsafe bool StoreClear()
     {
-        int rc = -7;
+        int rc = Sm.EState;
         lock (storeLock) { if (store != 0) rc = Native.StoreClear(store); }
         if (rc != 0) Log.Error($"sm_store_clear failed: {NativeStrings.LastError()}");
         else Log.Info("survey history cleared");
@@ -568,9 +568,9 @@ public static class TextRules
 
     public static string VerdictLabel(int verdict) => verdict switch
     {
-        0 => "Safe to clear",
-        1 => "Review first",
-        2 => "Leave alone",
+        Sm.VerdictSafe => "Safe to clear",
+        Sm.VerdictReview => "Review first",
+        Sm.VerdictKeep => "Leave alone",
         _ => "",
     };
 

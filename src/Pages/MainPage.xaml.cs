@@ -582,7 +582,7 @@ public sealed partial class MainPage : UserControl
         var list = new ListView { SelectionMode = ListViewSelectionMode.Single };
         foreach (var e in o.Earlier)
             list.Items.Add(Format.ShortDate(e.Meta.ScannedAtUnixMs) + " · "
-                + Format.Size(o.Mode == 1 ? e.Meta.TotalLogical : e.Meta.TotalAllocated, o.Units));
+                + Format.Size(o.Mode == Sm.SizeLogical ? e.Meta.TotalLogical : e.Meta.TotalAllocated, o.Units));
         list.SelectedIndex = Math.Max(0, o.Baseline);
         var answer = await ShowDialog(new ContentDialog
         {
@@ -688,7 +688,7 @@ public sealed partial class MainPage : UserControl
                 {
                     var m = o.Earlier[i].Meta;
                     points.Add(new(m.ScannedAtUnixMs,
-                        Used(o, m.Capacity, m.FreeBytes, o.Mode == 1 ? m.TotalLogical : m.TotalAllocated), i == o.Baseline, false));
+                        Used(o, m.Capacity, m.FreeBytes, o.Mode == Sm.SizeLogical ? m.TotalLogical : m.TotalAllocated), i == o.Baseline, false));
                     int index = i;
                     var chip = new ToggleButton
                     {

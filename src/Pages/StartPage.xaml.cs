@@ -176,10 +176,10 @@ public sealed partial class StartPage : Microsoft.UI.Xaml.Controls.UserControl
     {
       string kind = v.Kind switch
       {
-        0 => "Internal",
-        1 => "Fixed disk",
-        2 => "Removable",
-        3 => "Network",
+        Sm.VolumeInternal => "Internal",
+        Sm.VolumeExternal => "Fixed disk",
+        Sm.VolumeRemovable => "Removable",
+        Sm.VolumeNetwork => "Network",
         _ => "Disk",
       };
       // The total size is left out when capacity is unknown (zero or less).
