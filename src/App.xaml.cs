@@ -26,7 +26,7 @@ public partial class App : Application
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Crash.Report("unhandled exception", e.ExceptionObject as Exception);
     }
 
-    protected override unsafe void OnLaunched(LaunchActivatedEventArgs args)
+    protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
         // Command line: environment args vs argv[0] — use the environment array.
         var argv = Environment.GetCommandLineArgs().Skip(1).ToArray();
@@ -47,7 +47,7 @@ public partial class App : Application
             : Path.Combine(Log.LogDir(), "spacemap.log");
         // Dumps follow a custom --log path; the directory must exist before the first crash can
         // write there.
-        string logDir = System.IO.Path.GetDirectoryName(Path.GetFullPath(AppState.LogPath)) ?? Log.LogDir();
+        string logDir = Path.GetDirectoryName(Path.GetFullPath(AppState.LogPath)) ?? Log.LogDir();
         // Crash minidumps land next to the log the user looks in.
         Directory.CreateDirectory(logDir);
         Crash.DumpDir = logDir;

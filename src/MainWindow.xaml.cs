@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
     internal IReadOnlyList<VolumeEntry> Volumes => StartView.Volumes;
     internal bool IsDark => Root.ActualTheme == ElementTheme.Dark;
     internal bool HighContrast => Win32.HighContrastOn();
-    internal SpaceMap.Interop.SmTheme MapTheme { get; private set; }
+    internal SmTheme MapTheme { get; private set; }
 
     internal void Start()
     {

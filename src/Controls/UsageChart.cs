@@ -67,7 +67,7 @@ public sealed partial class UsageChart : UserControl
         double[] alphas = [0.08, 0.08, 0.25];
         for (int i = 0; i < 3; i++)
         {
-            canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line
+            canvas.Children.Add(new Line
             {
                 X1 = 20, X2 = width - 20, Y1 = rules[i], Y2 = rules[i],
                 StrokeThickness = 1,
@@ -96,7 +96,7 @@ public sealed partial class UsageChart : UserControl
             : delta > 0 ? Token(t.GrewText) : Token(MapThemes.ShrankText(t));
         if (points.Count >= 2)
         {
-            var line = new Microsoft.UI.Xaml.Shapes.Polyline { Stroke = stroke, StrokeThickness = 2.5, StrokeLineJoin = Microsoft.UI.Xaml.Media.PenLineJoin.Round };
+            var line = new Polyline { Stroke = stroke, StrokeThickness = 2.5, StrokeLineJoin = PenLineJoin.Round };
             foreach (var p in points)
             {
                 line.Points.Add(new Windows.Foundation.Point(X(p), Y(p)));
@@ -140,7 +140,7 @@ public sealed partial class UsageChart : UserControl
                 Style = style,
                 Foreground = brush,
             };
-            text.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
+            text.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // Centre on the dot, then clamp to [0, width - label width]; the outer Max keeps the
             // upper bound at 0 when the label is wider than the chart.
             double left = Math.Clamp(X(p) - text.DesiredSize.Width / 2, 0, Math.Max(0, width - text.DesiredSize.Width));

@@ -136,7 +136,7 @@ public sealed class AppSettings
         var json = new JsonObject { ["v"] = Version };
         foreach (var key in Raw)
         {
-            if (key.Key is not ("v"))
+            if (key.Key != "v")
             {
                 // Deep clones are needed because a JsonNode can only have one parent; adding Raw's
                 // own nodes to the new object would throw.
@@ -241,8 +241,8 @@ public sealed class AppSettings
     /// <summary>Font scale of each Text size, relative to Default.</summary>
     public static float TextScaleOf(string textSize) => textSize switch
     {
-        "small" => (float)0.9,
-        "large" => (float)1.15,
+        "small" => 0.9f,
+        "large" => 1.15f,
         _ => 1
     };
 
@@ -259,10 +259,10 @@ public sealed class AppSettings
     /// <summary>How long a saved survey is kept; -1 is forever.</summary>
     public static long KeepForMs(string keep) => keep switch
     {
-        "fourWeeks" => (long)(4 * 7 * 24 * 60 * 60 * 1000L),
-        "oneYear" => (long)(365 * 24 * 60 * 60 * 1000L),
+        "fourWeeks" => 4 * 7 * 24 * 60 * 60 * 1000L,
+        "oneYear" => 365 * 24 * 60 * 60 * 1000L,
         "forever" => -1,
-        _ => (long)(12 * 7 * 24 * 60 * 60 * 1000L)
+        _ => 12 * 7 * 24 * 60 * 60 * 1000L
     };
 
     // ------------------------------------------------------------------- I/O

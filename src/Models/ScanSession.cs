@@ -186,7 +186,7 @@ internal sealed class ScanSession
         // Used space is taken from the volume and only for a whole-disk scan. A folder scan leaves
         // it at -1.
         if (!isFolder && Native.DiskSpaceOf(root, &space) == 0 && space.Total > 0)
-            ScanUsed = (long)(space.Total - space.Free);
+            ScanUsed = space.Total - space.Free;
 
         var home = Log.HomeDir();
         var skips = new List<byte[]>();
@@ -298,8 +298,7 @@ internal sealed class ScanSession
             var outcome = task.IsCompletedSuccessfully ? task.Result : null;
             if (outcome is not null)
             {
-                var n = SnapshotCount;
-                SnapshotCount = n + 1;
+                SnapshotCount++;
                 Log.Info($"map so far #{SnapshotCount} at {startedMs - scanStartedMs} ms: {files} files, {outcome.Arrays.Length} nodes, " +
                     $"{snapshotMs:0} ms (snapshot + outcome), {taken.BigItems} big items; next no sooner than {policy.MinGap} ms");
             }

@@ -13,7 +13,7 @@ namespace SpaceMap.Pages;
 /// <summary>
 /// The "Survey a disk" screen.
 /// </summary>
-public sealed partial class StartPage : Microsoft.UI.Xaml.Controls.UserControl
+public sealed partial class StartPage : UserControl
 {
   internal MainWindow? Host { get; set; }
 
@@ -115,27 +115,27 @@ public sealed partial class StartPage : Microsoft.UI.Xaml.Controls.UserControl
     UpdateProgress();
   }
 
-  static Microsoft.UI.Xaml.Controls.TextBlock Text(string text, string style, bool secondary = false)
+  static TextBlock Text(string text, string style, bool secondary = false)
   {
-    var tb = new Microsoft.UI.Xaml.Controls.TextBlock
+    var tb = new TextBlock
     {
       Text = text,
-      Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources[style],
+      Style = (Style)Application.Current.Resources[style],
       TextWrapping = TextWrapping.NoWrap,
       TextTrimming = TextTrimming.CharacterEllipsis,
     };
     if (secondary)
-      tb.Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"];
+      tb.Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"];
     return tb;
   }
 
-  static Microsoft.UI.Xaml.Controls.Border CardFrame(UIElement content) => new()
+  static Border CardFrame(UIElement content) => new()
   {
     VerticalAlignment = VerticalAlignment.Stretch,
-    Background = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["LayerFillColorDefaultBrush"],
-    BorderBrush = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["CardStrokeColorDefaultBrush"],
+    Background = (Brush)Application.Current.Resources["LayerFillColorDefaultBrush"],
+    BorderBrush = (Brush)Application.Current.Resources["CardStrokeColorDefaultBrush"],
     BorderThickness = new(1),
-    CornerRadius = (CornerRadius)Microsoft.UI.Xaml.Application.Current.Resources["ControlCornerRadius"],
+    CornerRadius = (CornerRadius)Application.Current.Resources["ControlCornerRadius"],
     Padding = new(16),
     Child = content,
   };
@@ -167,7 +167,7 @@ public sealed partial class StartPage : Microsoft.UI.Xaml.Controls.UserControl
     if (v.Folder)
     {
       var path = Text(v.Path, "CaptionTextBlockStyle", true);
-      path.FontFamily = (Microsoft.UI.Xaml.Media.FontFamily)Microsoft.UI.Xaml.Application.Current.Resources["PlexMono"];
+      path.FontFamily = (FontFamily)Application.Current.Resources["PlexMono"];
       path.TextTrimming = TextTrimming.CharacterEllipsis;
       stack.Children.Add(path);
       stack.Children.Add(Text("Folder", "CaptionTextBlockStyle", true));
@@ -204,11 +204,11 @@ public sealed partial class StartPage : Microsoft.UI.Xaml.Controls.UserControl
     }
 
     var (line, narrator) = Format.HistoryLine(v.History, units);
-    var history = new Microsoft.UI.Xaml.Controls.TextBlock
+    var history = new TextBlock
     {
-      Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["CaptionTextBlockStyle"],
+      Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"],
       TextTrimming = TextTrimming.CharacterEllipsis,
-      Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"],
+      Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
     };
 
     if (line.Length > 0)
@@ -217,7 +217,7 @@ public sealed partial class StartPage : Microsoft.UI.Xaml.Controls.UserControl
       history.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run
       {
         Text = line,
-        FontFamily = (Microsoft.UI.Xaml.Media.FontFamily)Microsoft.UI.Xaml.Application.Current.Resources["PlexMonoMedium"],
+        FontFamily = (FontFamily)Application.Current.Resources["PlexMonoMedium"],
         Foreground = new SolidColorBrush(Host!.HighContrast ? MapThemes.ToColor(MapThemes.Sys(8)) : MapThemes.DeltaColor(in theme, v.History.Delta)),
       });
       history.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = " " });
@@ -232,7 +232,7 @@ public sealed partial class StartPage : Microsoft.UI.Xaml.Controls.UserControl
       IsEnabled = !AppState.Session.Busy,
     };
     if (accent)
-      button.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"];
+      button.Style = (Style)Application.Current.Resources["AccentButtonStyle"];
     // The name includes the label and capacity so that screen readers can tell apart the identical
     // button captions on different cards.
     Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(button,
@@ -270,7 +270,7 @@ public sealed partial class StartPage : Microsoft.UI.Xaml.Controls.UserControl
     stack.Children.Add(hint);
 
     var button = new Button { Content = "Choose folder…", Margin = new(0, 8, 0, 0), IsEnabled = !AppState.Session.Busy };
-    Microsoft.UI.Xaml.Controls.ToolTipService.SetToolTip(button, "Choose a folder to survey (Ctrl+O)");
+    ToolTipService.SetToolTip(button, "Choose a folder to survey (Ctrl+O)");
     button.Click += (_, _) => Host?.ChooseFolder();
     stack.Children.Add(button);
 
@@ -335,7 +335,7 @@ public sealed partial class StartPage : Microsoft.UI.Xaml.Controls.UserControl
     // Cards are located by the shape CardFrame builds: a Border whose Grid has the icon at index 0
     // and the text stack at index 1. If that layout changes, this match silently fails and buttons
     // stay enabled during a survey.
-    if (card is not Microsoft.UI.Xaml.Controls.Border { Child: Grid { Children.Count: > 1 } g } || g.Children[1] is not StackPanel stack)
+    if (card is not Border { Child: Grid { Children.Count: > 1 } g } || g.Children[1] is not StackPanel stack)
       return;
     foreach (var child in stack.Children)
       if (child is Button b)
