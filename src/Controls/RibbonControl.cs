@@ -1,8 +1,3 @@
-using SpaceMap.Interop;
-using Windows.Foundation;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-
 namespace SpaceMap.Controls;
 
 /// <summary>

@@ -1,7 +1,3 @@
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using SpaceMap.Interop;
-
 namespace SpaceMap.Models;
 
 /// <summary>

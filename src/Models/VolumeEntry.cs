@@ -1,6 +1,3 @@
-using SpaceMap.Interop;
-using Windows.UI;
-
 namespace SpaceMap.Models
 {
     /// <summary>A volume or folder on the screen's front page: its name, kind, and size.</summary>

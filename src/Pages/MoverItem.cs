@@ -1,11 +1,4 @@
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using System.Text.Json;
-using Windows.System;
-using WinRT.Interop;
-
-using OpenMap = System.Action<SpaceMap.Pages.MoverItem>;
 
 namespace SpaceMap.Pages;
 
