@@ -559,8 +559,8 @@ public sealed partial class MainWindow : Window
                 var o = s.TakeOutcome();
                 // The partial map is replaced in place only when it shows the same root as the new
                 // result; otherwise the result is shown as a new map.
-                bool replacingPartial = s.Live && MainView.Outcome is { Partial: true } o2
-                    && o != null && AppSettings.SamePath(o2.Root, o.Root);
+                bool replacingPartial = s.Live && MainView.Outcome is { Partial: true } shown
+                    && o != null && AppSettings.SamePath(shown.Root, o.Root);
                 int tween = s.Live ? LiveMap.FinalTweenMs(s.ScanElapsedMs) : 0;
                 if (MainPage.LegacyPanels) RefreshVolumes();
                 if (o != null) MainView.ShowOutcome(o, replacingPartial, tween);

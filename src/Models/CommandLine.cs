@@ -63,8 +63,8 @@ namespace SpaceMap.Models
                         break;
                     case "--after-ms":
                         // Both timing options accept 0 to 3,600,000 ms, one hour at most.
-                        if (!Next(out p) || !TryInt(p, 0, 3600000, out int a1)) { error = "--after-ms needs a number of ms"; return null; }
-                        c.AfterMs = a1;
+                        if (!Next(out p) || !TryInt(p, 0, 3600000, out int afterMs)) { error = "--after-ms needs a number of ms"; return null; }
+                        c.AfterMs = afterMs;
                         break;
                     case "--quit":
                         c.Quit = true;
@@ -74,8 +74,8 @@ namespace SpaceMap.Models
                         c.ScreenshotDuringScan = p;
                         break;
                     case "--at-ms":
-                        if (!Next(out p) || !TryInt(p, 0, 3600000, out int a2)) { error = "--at-ms needs a number of ms"; return null; }
-                        c.AtMs = a2;
+                        if (!Next(out p) || !TryInt(p, 0, 3600000, out int atMs)) { error = "--at-ms needs a number of ms"; return null; }
+                        c.AtMs = atMs;
                         break;
                     case "--no-live-map":
                         c.LiveMap = false;
