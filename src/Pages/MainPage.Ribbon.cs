@@ -295,18 +295,6 @@ public sealed partial class MainPage
         var o = Outcome;
         // What SetView accepts: the map views need the view, unless the map has no room yet.
         bool maps = Map.View != 0 || Map.ActualWidth == 0;
-        int target = 0, marked = 0;
-        bool guide = false;
-        if (o is { Clearing: not 0 })
-        {
-            if (selected >= 0) target = Native.ClearingTarget(o.Clearing, selected);
-            marked = Native.ClearingMarked(o.Clearing, null, 0);
-        }
-        if (o is { Marks: not 0 } && selected >= 0)
-        {
-            SmGuideRuleInfo rule;
-            guide = Native.MarksRuleOf(o.Marks, selected, &rule) == 0;
-        }
         return new RibbonInputs
         {
             HasTree = o != null,
@@ -325,9 +313,9 @@ public sealed partial class MainPage
             EarlierCount = o?.Earlier.Count ?? 0,
             ClearingAvailable = o is { Clearing: not 0 },
             ClearingBusy = clearing,
-            TargetMark = target,
-            MarkedCount = marked,
-            GuideAvailable = guide,
+            TargetMark = Target(selected),
+            MarkedCount = o is { Clearing: not 0 } ? Native.ClearingMarked(o.Clearing, null, 0) : 0,
+            GuideAvailable = EntryOf(selected) != null,
         };
     }
 
