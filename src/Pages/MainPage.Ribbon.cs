@@ -76,7 +76,7 @@ public sealed partial class MainPage
             [
                 new(big, new Cmd("showChanges", "Show changes", "\uE7B3", "S", () => SetShowChanges(!showChanges), RibbonKind.Toggle)),
                 new(big, new Cmd("compare", "Compare", "\uE81C", "C", () => { }, RibbonKind.Menu)),
-                new(big, new Cmd("replay", "Replay", "\uE768", "R", () => ReplayChanges(-1))),
+                new(big, new Cmd("replay", "Replay", "\uE768", "R", () => ReplayChanges(Sm.ViewReplayDefault))),
             ],
             [
                 new(big, new Cmd("guide", "Field guide", "\uE82D", "G", () => OpenGuideDialog())),

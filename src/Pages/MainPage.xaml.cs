@@ -424,9 +424,9 @@ public sealed partial class MainPage : UserControl
         {
             Comparison<int> by = sortColumn switch
             {
-                0 => (a, b) => string.Compare(o.NameOf(a), o.NameOf(b), StringComparison.CurrentCultureIgnoreCase),
-                1 => (a, b) => o.BytesOf(a).CompareTo(o.BytesOf(b)),
-                2 => (a, b) => ChangeOf(o, a).CompareTo(ChangeOf(o, b)),
+                Sm.SortName => (a, b) => string.Compare(o.NameOf(a), o.NameOf(b), StringComparison.CurrentCultureIgnoreCase),
+                Sm.SortSize => (a, b) => o.BytesOf(a).CompareTo(o.BytesOf(b)),
+                Sm.SortChange => (a, b) => ChangeOf(o, a).CompareTo(ChangeOf(o, b)),
                 _ => (a, b) => FilesOf(o, a).CompareTo(FilesOf(o, b)),
             };
             Array.Sort(kids, sortDir == 1 ? by : (a, b) => by(b, a));
