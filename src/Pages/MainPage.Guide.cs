@@ -329,7 +329,7 @@ public sealed partial class MainPage
         return row;
     }
 
-    static FontFamily Mono => (FontFamily)Application.Current.Resources["PlexMono"];
+    internal static FontFamily Mono => (FontFamily)Application.Current.Resources["PlexMono"];
 
     static Style TextStyle(string key) => (Style)Application.Current.Resources[key];
 }

@@ -216,7 +216,7 @@ public sealed partial class SettingsPage : UserControl
             Text = text,
             IsTextSelectionEnabled = true,
             TextWrapping = TextWrapping.Wrap,
-            FontFamily = (FontFamily)Application.Current.Resources["PlexMono"],
+            FontFamily = MainPage.Mono,
         };
         // Named by its own text first, or the card would name it by the header and hide the value.
         AutomationProperties.SetName(value, text);
@@ -249,7 +249,7 @@ public sealed partial class SettingsPage : UserControl
                 Text = path,
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis,
-                FontFamily = (FontFamily)Application.Current.Resources["PlexMono"],
+                FontFamily = MainPage.Mono,
             });
             var remove = new Button { Content = "Remove", Tag = "remove" };
             AutomationProperties.SetName(remove, "Remove " + path);
