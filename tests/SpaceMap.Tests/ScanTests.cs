@@ -88,6 +88,7 @@ public class ScanTests
         File.SetUnixFileMode(dir.Path, (UnixFileMode)0b111_101_101);
         // Root reads any folder: the scans run as nobody, who may enter dir (0755) but not locked.
         // A normal user's setfsuid changes nothing.
+        Runtime.Start();
         SetFsUid(65534);
         try
         {
